@@ -1,0 +1,26 @@
+using System;
+using FishNet.Broadcast;
+using FishNet.Connection;
+using FishNet.Managing;
+using FishNet.Managing.Timing;
+using FishNet.Object;
+using FishNet.Transporting;
+using HarmonyLib;
+using ValsaVan.Combat;
+using ValsaVan.Hud;
+using ValsaVan.Legacy;
+using ValsaVan.Security;
+using ValsaVan.Sync;
+using UnityEngine;
+
+namespace ValsaVan.Net
+{
+    /// <summary>
+    /// A single broadcast envelope; Kind selects the Pk handler and Data holds that packet's body.
+    /// </summary>
+    public struct RvPacket : IBroadcast
+    {
+        public byte Kind;
+        public ArraySegment<byte> Data;
+    }
+}

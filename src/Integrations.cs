@@ -4,9 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using ValsaVan.Net;
 using ValsaVan.Sync;
-using ValsaVan.Streaming;
-using ValsaVan.Hud;
-using ValsaVan.Steam;
 
 namespace ValsaVan
 {
@@ -40,14 +37,6 @@ namespace ValsaVan
         public bool Lobby;
         public float Range;
         public DeadVoice Dead;
-    }
-
-    public struct VoiceShape
-    {
-        public float GainL, GainR;
-        public float LowPassHz, HighPassHz;
-        public float Drive;
-        public float Noise;
     }
 
     public enum VoiceChannel : byte { Proximity = 0, Radio = 1 }

@@ -1,13 +1,9 @@
 using System;
 using BepInEx.Configuration;
 using FishNet.Managing;
-using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using FishNet.Serializing;
 using FishNet.Transporting;
-using FishNet.Transporting.Tugboat;
 using UnityEngine;
-using ValsaVan.Lean;
 using ValsaVan.Net;
 
 namespace ValsaVan
@@ -16,7 +12,7 @@ namespace ValsaVan
     // thread eases between snapshots.
     public struct VoiceShape
     {
-        public VoiceKind Kind;
+        public VoiceRoute Kind;
         public float GainL, GainR; // stereo gains, distance-falloff + pan
         public float HighPassHz;   // 0 = off
         public float LowPassHz;    // 16000 = off

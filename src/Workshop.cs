@@ -2,24 +2,47 @@ using System;
 using System.Collections;
 using System.Text;
 using BepInEx;
-using FishNet.Object;
-using FishNet.Object.Synchronizing;
 using HarmonyLib;
-using RaveFusion;
 using UltimateReplay;
 using UnityEngine;
-using ValsaVan.Lean;
 using ValsaVan.Net;
 
 namespace ValsaVan
 {
     /// <summary>
+    /// Download and subscription state of a workshop item.
     /// The order matters only where callers compare values. Done and CanGet test explicit states.
     /// </summary>
-    public enum WsState : byte { Ready, NotSubscribed, Queued, Downloading, NeedsUpdate, Downloaded, Disabled, NotOnWorkshop }
+    public enum WsState : byte
+    {
+        Ready,
+        NotSubscribed,
+        Queued,
+        Downloading,
+        NeedsUpdate,
+        Downloaded,
+        Disabled,
+        NotOnWorkshop
+    }
 
     // What a mod contributes.
-    [Flags] public enum WsKind : byte { Map = 1, Weapons = 2, Vehicles = 4, Skins = 8, Mutators = 16, Campaign = 32, CurrentMap = 64, CycleMap = 128 }
+    /// <summary>
+    /// Bit flags that can be combined; CurrentMap and CycleMap sit above the content bits.
+    /// </summary>
+    [Flags]
+    public enum WsKind : byte
+    {
+        None = 0,
+        Map = 1,
+        Weapons = 2,
+        Vehicles = 4,
+        Skins = 8,
+        Mutators = 16,
+        Campaign = 32,
+
+        CurrentMap = 64,
+        CycleMap = 128,
+    }
 
     public sealed class WsItem
     {

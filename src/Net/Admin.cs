@@ -1,6 +1,5 @@
 using FishNet.Managing;
 using UnityEngine;
-using ValsaVan.Legacy;
 using ValsaVan.Net;
 using ValsaVan.Security;
 using ValsaVan.Sync;

@@ -2,7 +2,6 @@ using HarmonyLib;
 using FishNet.Managing.Timing;
 using FishNet.Transporting;
 using UnityEngine;
-using UltimateChatBox;
 using ValsaVan.Sync;
 using ValsaVan.Combat;
 

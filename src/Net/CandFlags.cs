@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using ValsaVan.Sync;
-using ValsaVan.Steam;
 
 namespace ValsaVan.Net
 {

@@ -4,7 +4,6 @@ using FishNet.Broadcast;
 using FishNet.Connection;
 using FishNet.Managing;
 using FishNet.Transporting;
-using UltimateChatBox;
 
 namespace ValsaVan.Net
 {

@@ -247,7 +247,7 @@ namespace ValsaVan.Net
             // Counted before the stay options are added, so the random option only appears when
             // some map outside the list can still be drawn.
             int smallVariety = cands.Count;                          // can the pool offer a map beyond those listed?
-            VoteMapInfo cur = null;
+            VoteMapInfo cur = default;
             bool hasCur = !string.IsNullOrEmpty(currentMap) && byName.TryGetValue(currentMap, out cur);
             if (hasCur)
             {

@@ -4,10 +4,6 @@ using FishNet.Connection;
 using HarmonyLib;
 using UnityEngine;
 using ValsaVan.Sync;
-using ValsaVan.Streaming;
-using ValsaVan.Hud;
-using ValsaVan.Steam;
-using ValsaVan.Legacy;
 
 namespace ValsaVan.Net
 {

@@ -2,8 +2,6 @@ using System;
 using UnityEngine;
 using ValsaVan;
 using ValsaVan.Sync;
-using ValsaVan.Steam;
-using ValsaVan.Hud;
 
 namespace ValsaVan.Sync
 {

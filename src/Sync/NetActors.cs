@@ -98,8 +98,8 @@ namespace ValsaVan.Sync
             if (s <= 0 || a == null || !a.aiControlled) return;
             AiActorController c = a.controller as AiActorController;
             if (c == null) return;
-            c.skill = s == 2 ? AiActorController.SkillLevel.Pro
-                    : s == 1 ? AiActorController.SkillLevel.Medium
+            c.skill = s == 3 ? AiActorController.SkillLevel.Pro
+                    : s == 2 ? AiActorController.SkillLevel.Medium
                     : AiActorController.SkillLevel.Noob;
         }
 

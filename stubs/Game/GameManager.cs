@@ -109,7 +109,7 @@ public class GameManager : MonoBehaviour
     }
 
     // Two team bases at the ends of the field, the map's capture points in a line between them, vehicle
-    // spawners beside the bases, the HUD screens, the mode, the player, the bots; then everyone spawns.
+    // spawners beside the bases, the HUD screens, the mode, the player, the bots. They spawn once the round runs.
     void BuildLevel(MapEntryData map, GameModeParameters p)
     {
         MenuUi.EnsureEventSystem();
@@ -152,7 +152,6 @@ public class GameManager : MonoBehaviour
         foreach (Actor a in ActorManager.instance.actors)
             if (a.aiControlled && a.team == player.team && LocalPlayer.squad.members.Count < 3) LocalPlayer.squad.AddMember(a);
 
-        mode.ForceSpawnDeadActors();
         foreach (VehicleSpawner s in FindObjectsOfType<VehicleSpawner>()) s.SpawnVehicle(s.prefab);
     }
 

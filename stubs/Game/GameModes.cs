@@ -106,6 +106,7 @@ public abstract class GameModeBase : MonoBehaviour
     public bool allowDefaultRespawn = true;
     float startTime;
     float nextWaveTime;
+    bool opening;
     protected float roundLength;   // seconds; 0 means no clock
     protected GameModeParameters parameters;
     protected GameModeConfiguration configuration;
@@ -123,6 +124,15 @@ public abstract class GameModeBase : MonoBehaviour
     {
         startTime = Time.time;
         nextWaveTime = Time.time + Mathf.Max(1, parameters.respawnTime);
+        opening = true;
+    }
+
+    // Everyone's first spawn comes on the round's first frame, once the game has started.
+    protected void OpeningSpawn()
+    {
+        if (!opening) return;
+        opening = false;
+        ForceSpawnDeadActors();
     }
 
     public float ElapsedTime() => Time.time - startTime;
@@ -130,6 +140,7 @@ public abstract class GameModeBase : MonoBehaviour
     protected virtual void Update()
     {
         if (GameManager.gameOver || !GameManager.instance.ingame) return;
+        OpeningSpawn();
         if (roundLength > 0f && ElapsedTime() >= roundLength)
         {
             Win(TimeUpWinner());
@@ -370,6 +381,7 @@ public class SpookOpsMode : GameModeBase
     protected override void Update()
     {
         if (GameManager.gameOver || !GameManager.instance.ingame) return;
+        OpeningSpawn();
         if (!AnyAlive(parameters.playerTeam))
         {
             Win(EnemyTeam);

@@ -52,7 +52,8 @@ namespace ValsaVanHost
                     double wait = Run(line.Trim(), release);
                     if (wait < 0) return 0;
                     waitUntil = now + wait;
-                    if (release.Count > 0) break;   // a press lasts one frame
+                    // A press lasts one frame, and typed text reaches the field on the next frame.
+                    if (release.Count > 0 || line.TrimStart().StartsWith("type", StringComparison.OrdinalIgnoreCase)) break;
                 }
                 if (lines.IsCompleted && now >= waitUntil) return 0;
                 EngineLoop.Frame((float)Math.Min(0.1, now - last));
@@ -133,6 +134,8 @@ namespace ValsaVanHost
                 TMP_Text tt = t == null ? b.GetComponentInChildren<TMP_Text>(false) : null;
                 string l = Plain(t != null ? t.text : tt != null ? tt.text : "");
                 if (!string.Equals(l, label, StringComparison.OrdinalIgnoreCase) || !b.isActiveAndEnabled || !b.IsInteractable()) continue;
+                // A click selects what it presses, as the event system does with the mouse.
+                if (UnityEngine.EventSystems.EventSystem.current != null) UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(b.gameObject);
                 b.onClick.Invoke();
                 return true;
             }

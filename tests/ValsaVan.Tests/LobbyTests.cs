@@ -1,0 +1,87 @@
+using System.Linq;
+using UnityEngine;
+using ValsaVan.Net;
+using ValsaVan.Security;
+using Xunit;
+
+namespace ValsaVan.Tests
+{
+    // Hosting, joining and the lobby: the host in this process, the guest a second host program.
+    [Collection("game")]
+    public class LobbyTests
+    {
+        static void Chat(string text)
+        {
+            Game.Key(KeyCode.U);
+            EngineLoop.TypeText(text);
+            Game.Run(0.1);
+            Game.Key(KeyCode.Tab);
+        }
+
+        [Fact]
+        public void A_guest_joins_readies_switches_team_and_chats()
+        {
+            Game.HostLan(m => m.AutoBalance = false);
+            using var bob = new Peer("Bob", 76561190000000002UL);
+            bob.JoinLan();
+            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
+            RvPlayer b = Game.S.Players.First(p => p.Name == "Bob");
+            Assert.True(bob.Shows("Alice  [HOST]"));
+            Assert.Contains("Bob", bob.Screen());
+
+            bob.Send("click READY");
+            Assert.True(Game.Until(() => Game.S.Find(b.Conn).Ready));
+            Assert.True(bob.Shows("[NOT READY]"));
+            byte team = Game.S.Find(b.Conn).Team;
+            bob.Send("click SWITCH TEAM");
+            Assert.True(Game.Until(() => Game.S.Find(b.Conn).Team != team));
+
+            bob.Send("press U", "type hello from bob", "press Tab");
+            Assert.True(Game.Until(() => Game.Shows("Bob: hello from bob")));
+            Assert.True(bob.Shows("Bob: hello from bob"));
+            Chat("hi bob");
+            Assert.True(bob.Shows("Alice: hi bob"));
+        }
+
+        [Fact]
+        public void A_wrong_password_is_refused_with_its_reason()
+        {
+            Game.Fresh();
+            Game.Click("PLAY", "ONLINE", "HOST GAME");
+            while (!Game.Shows("LAN (NO STEAM LOBBY)")) Game.Click("<");
+            ValsaVanHost.HostProgram.Type("Optional: secret");
+            Game.Run(0.2);
+            Game.Click("CREATE LOBBY");
+            Assert.True(Game.Until(() => Game.S.Online));
+            using var bob = new Peer("Bob", 76561190000000002UL);
+            bob.JoinLan("wrong");
+            Assert.True(bob.Shows("Wrong password."));
+            Assert.Single(Game.S.Players);
+        }
+
+        [Fact]
+        public void A_kick_tells_the_guest_why_and_a_ban_refuses_the_next_join()
+        {
+            Game.HostLan();
+            using (var bob = new Peer("Bob", 76561190000000002UL))
+            {
+                bob.JoinLan();
+                Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
+                Game.Click("KICK", "OK");
+                Assert.True(bob.Shows("Kicked by the host."));
+                Assert.True(Game.Until(() => Game.S.Players.Count == 1));
+            }
+            const ulong cheater = 76561190000000066UL;
+            using var eve = new Peer("Eve", cheater);
+            eve.JoinLan();
+            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
+            Game.S.Kick(Game.S.Players.First(p => p.Name == "Eve").Conn, "Banned for cheating.", true);
+            Assert.True(eve.Shows("Banned for cheating."));
+            Assert.True(AntiCheat.IsBanned(cheater));
+            Assert.Contains(cheater.ToString(), System.IO.File.ReadAllText(System.IO.Path.Combine(Game.ConfigDir, "ValsaVan_bans.txt")));
+            eve.Send("click OK", "wait 1");
+            eve.JoinLan();
+            Assert.True(eve.Shows("You are banned from this host."));
+        }
+    }
+}

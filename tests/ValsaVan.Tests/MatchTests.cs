@@ -1,0 +1,81 @@
+using System.Linq;
+using UnityEngine;
+using ValsaVan.Net;
+using ValsaVan.Patches;
+using ValsaVan.Sync;
+using Xunit;
+
+namespace ValsaVan.Tests
+{
+    // The match: host in this process, the guest a second host program.
+    [Collection("game")]
+    public class MatchTests
+    {
+        static Peer JoinedGuest(string name = "Bob", ulong steam = 76561190000000002UL)
+        {
+            var p = new Peer(name, steam);
+            p.JoinLan();
+            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20), string.Join("\n", p.Log));
+            return p;
+        }
+
+        [Fact]
+        public void The_start_loads_both_sides_and_soldiers_hits_and_bots_cross_over()
+        {
+            Assert.Equal(0, GamePatches.Failed);
+            Game.HostLan();
+            using var bob = JoinedGuest();
+            Game.Click("START MATCH");
+            Assert.True(bob.WaitFor("loading Island - Point Match"));
+            Assert.True(Game.Until(() => Game.S.MatchGo && Game.S.Players.All(p => p.Loaded), 20));
+
+            NetActor puppet = NetActors.All.First(a => a.Name == "Bob");
+            Assert.True(puppet.Puppet);
+            Assert.True(Game.Until(() => !puppet.Actor.dead));
+            Vector3 before = puppet.Actor.transform.position;
+            bob.Send("hold W", "wait 1.5", "release W");
+            Assert.True(Game.Until(() => Vector3.Distance(puppet.Actor.transform.position, before) > 3f));
+
+            bob.Send("press Insert");
+            Assert.True(bob.Shows("Actors " + NetActors.Count));
+
+            // A hit from the host's soldier goes to the owner, who applies it once; the owner's pose
+            // brings the health back.
+            float health = puppet.Actor.health;
+            puppet.Actor.Damage(new DamageInfo { healthDamage = 30f, sourceActor = GameStandIn.Player, point = puppet.Actor.Position() });
+            Assert.True(Game.Until(() => puppet.Actor.health < health - 1f));
+            Game.Run(1);
+            Assert.Equal(health - 30f, puppet.Actor.health, 0);
+        }
+
+        [Fact]
+        public void A_late_joiner_plays_the_round_to_the_next_cycle_map_and_back_to_the_lobby()
+        {
+            Game.HostLan(m =>
+            {
+                m.UseCycle = true; m.AutoNext = 0; m.Vote.AtEnd = false;
+                m.Cycle.Add(new CycleEntry { Map = "Island", Mode = "Point Match" });
+                m.Cycle.Add(new CycleEntry { Map = "River", Mode = "Point Match" });
+            });
+            Game.Click("START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo));
+            using var bob = JoinedGuest();
+            Assert.True(bob.WaitFor("loading Island - Point Match"));
+            Assert.True(Game.Until(() => NetActors.All.Any(a => a.Name == "Bob")));
+
+            GameModeBase.activeGameMode.Win(1);
+            Assert.True(bob.Shows("RAVEN WINS!"));
+            Game.Click("NEXT MAP");
+            Assert.True(bob.WaitFor("loading River - Point Match"));
+            Assert.Equal("River", Game.S.Current.Map);
+            Assert.True(Game.Until(() => Game.S.MatchGo && Game.S.Players.All(p => p.Loaded), 20));
+
+            GameModeBase.activeGameMode.Win(0);
+            Assert.True(bob.Shows("EAGLE WINS!"));
+            Game.Click("RETURN TO LOBBY");
+            Assert.Equal(Phase.Lobby, Game.S.Phase);
+            Assert.True(bob.Shows("[READY]"));
+            Assert.True(Game.Until(() => Game.Shows("[START MATCH]")));
+        }
+    }
+}

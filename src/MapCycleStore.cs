@@ -19,7 +19,7 @@ namespace ValsaVan
 
         /// <summary>
         /// Keeps only letters, digits, space, '-' and '_', so no path separator or dot reaches the
-        /// file name. The result is trimmed, cut to 48 characters, and becomes "Default" when
+        /// file name. The result is trimmed, cut to 48 characters with no trailing space, and becomes "Default" when
         /// nothing is left. Names that differ only in dropped characters share one file.
         /// </summary>
         public static string SafeName(string name)
@@ -28,7 +28,7 @@ namespace ValsaVan
             foreach (char c in name ?? string.Empty)
                 if (char.IsLetterOrDigit(c) || c == ' ' || c == '-' || c == '_') sb.Append(c);
             string s = sb.ToString().Trim();
-            if (s.Length > 48) s = s.Substring(0, 48);
+            if (s.Length > 48) s = s.Substring(0, 48).TrimEnd();
             return s.Length == 0 ? "Default" : s;
         }
 

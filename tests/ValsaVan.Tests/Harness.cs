@@ -22,6 +22,8 @@ namespace ValsaVan.Tests
     {
         public const ulong SteamId = 76561190000000001UL;
         public static string ConfigDir;
+        /// <summary>This run's LAN port, so that runs side by side keep apart.</summary>
+        public static readonly int Port = 20000 + Environment.ProcessId % 30000;
         static readonly Stopwatch Clock = Stopwatch.StartNew();
         static double _last;
 
@@ -32,6 +34,7 @@ namespace ValsaVan.Tests
             if (ConfigDir != null) return;
             ConfigDir = Path.Combine(Path.GetTempPath(), "valsavan-tests-" + Guid.NewGuid().ToString("N"));
             HostProgram.Start(ConfigDir, SteamId, "Alice");
+            Cfg.LanPort.Value = Port;
             _last = Clock.Elapsed.TotalSeconds;
             Run(0.3);
         }
@@ -96,10 +99,14 @@ namespace ValsaVan.Tests
         readonly BlockingCollection<string> _out = new BlockingCollection<string>();
         public readonly List<string> Log = new List<string>();
 
-        public Peer(string name, ulong steamId)
+        /// <summary>Starts the program with this run's LAN port and, in config, any further settings
+        /// in the config file's own text form.</summary>
+        public Peer(string name, ulong steamId, string config = "")
         {
             string host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
             string cfg = Path.Combine(Path.GetTempPath(), "valsavan-peer-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(cfg);
+            File.WriteAllText(Path.Combine(cfg, ValsaVanPlugin.Guid + ".cfg"), "[13. LAN]\nLanPort = " + Game.Port + "\n" + config);
             var psi = new ProcessStartInfo("dotnet", "\"" + host + "\" --config \"" + cfg + "\" --steam-id " + steamId + " --name " + name)
             { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
             _p = Process.Start(psi);

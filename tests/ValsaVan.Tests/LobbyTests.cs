@@ -74,7 +74,7 @@ namespace ValsaVan.Tests
             const ulong cheater = 76561190000000066UL;
             using var eve = new Peer("Eve", cheater);
             eve.JoinLan();
-            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
+            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20), string.Join("\n", eve.Log));
             Game.S.Kick(Game.S.Players.First(p => p.Name == "Eve").Conn, "Banned for cheating.", true);
             Assert.True(eve.Shows("Banned for cheating."));
             Assert.True(AntiCheat.IsBanned(cheater));
@@ -82,6 +82,18 @@ namespace ValsaVan.Tests
             eve.Send("click OK", "wait 1");
             eve.JoinLan();
             Assert.True(eve.Shows("You are banned from this host."));
+        }
+    
+
+        [Fact]
+        public void A_LAN_game_shows_in_the_server_browser_of_another_instance()
+        {
+            Game.HostLan();
+            using var bob = new Peer("Bob", 76561190000000002UL, "LanRecent = 127.0.0.1:" + Game.Port + "\n");
+            bob.Send("click PLAY", "click ONLINE");
+            Assert.True(bob.Shows("[[LAN] Alice's ValsaVan match]"));
+            Assert.Contains("[Island]", bob.Screen());
+            Assert.Contains("[1/8]", bob.Screen());
         }
     }
 }

@@ -77,5 +77,35 @@ namespace ValsaVan.Tests
             Assert.True(bob.Shows("[READY]"));
             Assert.True(Game.Until(() => Game.Shows("[START MATCH]")));
         }
+    
+
+        [Theory]
+        [InlineData(1, AiActorController.SkillLevel.Noob)]
+        [InlineData(3, AiActorController.SkillLevel.Pro)]
+        public void The_lobby_bot_skill_sets_every_bot(int botSkill, AiActorController.SkillLevel expected)
+        {
+            Game.HostLan(m => m.BotSkill = botSkill);
+            Game.Click("START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo));
+            var bots = ActorManager.instance.actors.Where(a => a.aiControlled).ToList();
+            Assert.NotEmpty(bots);
+            Assert.All(bots, a => Assert.Equal(expected, ((AiActorController)a.controller).skill));
+        }
+
+        [Fact]
+        public void While_chat_holds_the_keyboard_the_game_reads_no_key()
+        {
+            Game.HostLan();
+            Game.Click("START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo && !GameStandIn.Player.dead));
+            Game.Key(KeyCode.U);
+            Assert.True(ValsaVan.UI.InGameUi.Typing);
+            Game.Key(KeyCode.Escape);
+            Game.Run(0.2);
+            Assert.False(ValsaVan.UI.InGameUi.Typing);
+            Assert.False(IngameMenuUi.IsOpen());
+            Game.Key(KeyCode.Escape);
+            Assert.True(IngameMenuUi.IsOpen());
+        }
     }
 }

@@ -123,9 +123,7 @@ namespace ValsaVan.Net
             };
             Notify();
             ValsaVanPlugin.Log.LogInfo("[ValsaVan] loading " + l.Map + " - " + l.Mode);
-            ExpectMenu = true;
             GameManager.StartLevel(FindMap(l.Map), p);
-            ExpectMenu = false;
         }
 
         // The chosen mode's own options go into its configuration fields before the level starts.

@@ -95,5 +95,26 @@ namespace ValsaVan.Tests
             Assert.Contains("[Island]", bob.Screen());
             Assert.Contains("[1/8]", bob.Screen());
         }
+    
+
+        [Fact]
+        public void A_Steam_lobby_is_listed_with_its_data_and_a_gone_lobby_cannot_be_joined()
+        {
+            Game.Fresh();
+            Game.Click("PLAY", "ONLINE", "HOST GAME", "CREATE LOBBY");
+            Assert.True(Game.Until(() => Game.S.Online && !Game.S.Lan && Game.S.Players.Count == 1));
+            var query = Game.S.QueryLobbies();
+            Assert.True(Game.Until(() => query.IsCompleted));
+            LobbyRow row = Assert.Single(query.Result);
+            Assert.Equal(("Alice's ValsaVan match", "Alice", "Island", "lobby", 1, 8, ValsaVanPlugin.ProtocolVersion),
+                (row.Name, row.Host, row.Map, row.State, row.Players, row.Max, row.Version));
+            ulong id = row.Id;
+
+            Game.Click("CLOSE LOBBY", "OK");
+            Assert.False(Game.S.Online);
+            ValsaVan.UI.OnlineMenu.JoinFromInvite(id);
+            Assert.True(Game.Until(() => Game.Shows("The lobby could not be joined")));
+            Assert.False(Game.S.Online);
+        }
     }
 }

@@ -630,7 +630,7 @@ namespace ValsaVan.Sync
 
         public static void OnOwnedActorDied(Actor a, DamageInfo info, bool silent)
         {
-            if (!_started || NetGuard.Active) return;
+            if (!_started) return;
             NetActor n = Get(a); if (n == null || n.Puppet) return;
 
             NetActor killer = info.sourceActor != null ? Get(info.sourceActor) : null;

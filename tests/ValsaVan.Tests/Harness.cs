@@ -98,13 +98,14 @@ namespace ValsaVan.Tests
         readonly Process _p;
         readonly BlockingCollection<string> _out = new BlockingCollection<string>();
         public readonly List<string> Log = new List<string>();
+        public readonly string ConfigDir;
 
         /// <summary>Starts the program with this run's LAN port and, in config, any further settings
         /// in the config file's own text form.</summary>
         public Peer(string name, ulong steamId, string config = "")
         {
             string host = Path.Combine(AppContext.BaseDirectory, "Host.dll");
-            string cfg = Path.Combine(Path.GetTempPath(), "valsavan-peer-" + Guid.NewGuid().ToString("N"));
+            string cfg = ConfigDir = Path.Combine(Path.GetTempPath(), "valsavan-peer-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(cfg);
             File.WriteAllText(Path.Combine(cfg, ValsaVanPlugin.Guid + ".cfg"), "[13. LAN]\nLanPort = " + Game.Port + "\n" + config);
             var psi = new ProcessStartInfo("dotnet", "\"" + host + "\" --config \"" + cfg + "\" --steam-id " + steamId + " --name " + name)

@@ -1,0 +1,157 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using ValsaVan.Net;
+using ValsaVan.Sync;
+using ValsaVanHost;
+using Xunit;
+
+namespace ValsaVan.Tests
+{
+    // Killcam, respawn, last stand, ballistics and anti-cheat in an online match.
+    [Collection("game")]
+    public class CombatTests
+    {
+        // A row of the host's MODE OPTIONS for the lobby's mode.
+        static void Opt(MatchSettings m, RmOpt o, float v)
+        {
+            if (!m.ModeOptions.TryGetValue(m.ModeName, out List<ModeOpt> l)) m.ModeOptions[m.ModeName] = l = new List<ModeOpt>();
+            var row = new ModeOpt { Id = o.Id };
+            ModeOptionsCore.Put(row, o, v);
+            l.Add(row);
+        }
+
+        static void StartAlone()
+        {
+            Game.Click("START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo && GameStandIn.Player != null && !GameStandIn.Player.dead, 20));
+        }
+
+        static Peer StartWithGuest(ulong steam, string config = "")
+        {
+            var p = new Peer("Bob", steam, config);
+            p.JoinLan();
+            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20), string.Join("\n", p.Log));
+            Game.Click("START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo && Game.S.Players.All(x => x.Loaded), 20));
+            return p;
+        }
+
+        static DamageInfo Hit(Actor by, Actor target) => new DamageInfo(DamageInfo.DamageSourceType.Projectile, by, by.activeWeapon)
+        { healthDamage = 200f, point = target.CenterPosition() };
+
+        [Fact]
+        public void Killed_by_a_recorded_enemy_the_player_sees_the_killcam_and_skips_it()
+        {
+            Game.HostLan(m => { m.Bots0 = 1; m.Bots1 = 1; });
+            StartAlone();
+            Actor me = GameStandIn.Player;
+            Actor killer = ActorManager.instance.actors.First(a => a.aiControlled && a.team != me.team);
+            Game.Run(3);
+            me.Damage(Hit(killer, me));
+            Assert.True(Game.Until(() => Game.Shows(killer.name + " killed YOU"), 5), string.Join("\n", Game.Screen()));
+            Assert.True(Game.Shows(Cfg.KillcamSkipKey.Value + " = skip"));
+            Game.Key(Cfg.KillcamSkipKey.Value);
+            Game.Run(0.2);
+            Assert.False(Killcam.Playing);
+            Assert.False(Game.Shows("killed YOU"));
+        }
+
+        [Fact]
+        public void With_auto_spawn_on_a_dead_guest_is_redeployed_without_a_click()
+        {
+            Game.HostLan(m => { m.Bots0 = 0; m.Bots1 = 0; Opt(m, ModeOptionsCore.SpAuto, 1); Opt(m, ModeOptionsCore.SpDelay, 1); });
+            using var bob = StartWithGuest(76561190000000402UL);
+            NetActor puppet = NetActors.All.First(a => a.Name == "Bob");
+            Assert.True(Game.Until(() => !puppet.Actor.dead && !GameStandIn.Player.dead));
+            puppet.Actor.Damage(Hit(GameStandIn.Player, puppet.Actor));
+            Assert.True(Game.Until(() => puppet.Actor.dead));
+            Assert.True(Game.Until(() => !puppet.Actor.dead, 30));
+        }
+
+        [Fact]
+        public void Spec_ops_online_ends_only_when_every_player_is_down()
+        {
+            byte team = 0;
+            Game.HostLan(m =>
+            {
+                team = Game.S.MyTeam;
+                m.MapName = "Archipelago"; m.ModeName = "Spec Ops"; m.AutoBalance = false;
+                m.Bots0 = team == 1 ? 1 : 0; m.Bots1 = team == 0 ? 1 : 0;
+            });
+            using var bob = StartWithGuest(76561190000000403UL, "[1. General]\nPreferredTeam = " + (team == 0 ? "Eagle" : "Raven") + "\n");
+            NetActor puppet = NetActors.All.First(a => a.Name == "Bob");
+            Actor me = GameStandIn.Player;
+            Actor defender = ActorManager.instance.actors.First(a => a.aiControlled && !NetActors.IsPuppet(a));
+            Assert.True(Game.Until(() => !puppet.Actor.dead && !me.dead && !defender.dead));
+
+            me.Damage(Hit(defender, me));
+            Game.Run(2);
+            Assert.True(me.dead);
+            Assert.False(GameManager.gameOver);
+
+            puppet.Actor.Damage(Hit(defender, puppet.Actor));
+            string wins = (defender.team == 0 ? "EAGLE" : "RAVEN") + " WINS";
+            Assert.True(Game.Until(() => Game.Shows(wins)));
+            Assert.True(bob.Shows(wins));
+        }
+
+        [Fact]
+        public void A_shot_online_flies_with_the_hosts_drag_and_wind()
+        {
+            Game.HostLan(m =>
+            {
+                m.Bots0 = 0; m.Bots1 = 0;
+                Opt(m, ModeOptionsCore.BDrag, 5); Opt(m, ModeOptionsCore.BWind, 10); Opt(m, ModeOptionsCore.BWindDir, 0); Opt(m, ModeOptionsCore.BGusts, 0);
+            });
+            StartAlone();
+            EngineLoop.SetKey(KeyCode.Mouse0, true);
+            Game.Frame();
+            EngineLoop.SetKey(KeyCode.Mouse0, false);
+            Projectile p = Object.FindObjectsOfType<Projectile>().Single();
+            Vector3 v = p.velocity;
+            for (int i = 0; i < 5; i++)
+            {
+                Game.Frame();
+                float dt = Time.deltaTime;
+                // Five times the base drag, then 10 m/s of wind toward +z, then gravity.
+                v = v * BallisticsCore.DragFactor(BallisticsCore.BaseDrag * 5f, v.magnitude, dt) + new Vector3(0f, -9.81f, 10f) * dt;
+            }
+            Assert.True((p.velocity - v).magnitude < 0.01f, p.velocity + " vs " + v);
+        }
+
+        [Fact]
+        public void A_health_edit_reported_to_a_banning_host_bans_the_player_for_good()
+        {
+            Game.Fresh();
+            using var host = new Peer("Hank", 76561190000000404UL, "[6. AntiCheat]\nAction = Ban\nMaxViolationsBeforeAction = 5\n");
+            host.Send("click PLAY", "click ONLINE", "wait 0.3", "click HOST GAME", "wait 0.3", "click <");
+            Assert.True(host.Shows("LAN (NO STEAM LOBBY)"));
+            host.Send("click CREATE LOBBY");
+            Assert.True(host.Shows("[START MATCH]"));
+            JoinHost();
+            Assert.True(Game.Until(() => Game.S.Online && Game.S.Players.Count == 2, 20));
+            host.Send("click START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo && GameStandIn.Player != null && !GameStandIn.Player.dead, 20));
+            Game.Run(1);
+
+            GameStandIn.Player.health = 250f;
+            Assert.True(Game.Until(() => Game.Shows("Anti-cheat: client detector: health memory edit")));
+            Assert.False(Game.S.Online);
+            Assert.Contains(Game.SteamId + " # Alice banned", File.ReadAllText(Path.Combine(host.ConfigDir, "ValsaVan_bans.txt")));
+
+            JoinHost();
+            Assert.True(Game.Until(() => Game.Shows("You are banned from this host.")));
+            Assert.False(Game.S.Online);
+        }
+
+        static void JoinHost()
+        {
+            Game.Click("PLAY", "ONLINE", "DIRECT CONNECT");
+            HostProgram.Type("127.0.0.1");
+            Game.Run(0.2);
+            Game.Click("OK", "OK");
+        }
+    }
+}

@@ -101,7 +101,9 @@ namespace ValsaVan.Tests
         public void A_Steam_lobby_is_listed_with_its_data_and_a_gone_lobby_cannot_be_joined()
         {
             Game.Fresh();
-            Game.Click("PLAY", "ONLINE", "HOST GAME", "CREATE LOBBY");
+            Game.Click("PLAY", "ONLINE", "HOST GAME");
+            while (!Game.Screen().Contains("PUBLIC")) Game.Click("<");
+            Game.Click("CREATE LOBBY");
             Assert.True(Game.Until(() => Game.S.Online && !Game.S.Lan && Game.S.Players.Count == 1));
             var query = Game.S.QueryLobbies();
             Assert.True(Game.Until(() => query.IsCompleted));

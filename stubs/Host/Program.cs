@@ -20,7 +20,7 @@ namespace ValsaVanHost
     public static class HostProgram
     {
         const string Help =
-            "Commands: click <label> | type <text> | type <placeholder>: <text> | press <key> | hold <key> | release <key>\n" +
+            "Commands: click <label> [#n] | type <text> | type <placeholder>: <text> | press <key> | hold <key> | release <key>\n" +
             "          screen | wait <seconds> | quit";
 
         public static int Main(string[] args)
@@ -125,15 +125,19 @@ namespace ValsaVanHost
             return outp;
         }
 
-        /// <summary>Clicks the visible, interactable button whose label is the given text.</summary>
+        /// <summary>Clicks the visible, interactable button whose label is the given text; "label #n" clicks
+        /// the n-th of several such buttons (rows of arrows all read &lt; and &gt;).</summary>
         public static bool Click(string label)
         {
+            Match nth = Regex.Match(label, @"^(.*) #(\d+)$");
+            int skip = nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0;
+            if (nth.Success) label = nth.Groups[1].Value;
             foreach (Button b in Visible<Button>())
             {
                 Text t = b.GetComponentInChildren<Text>(false);
                 TMP_Text tt = t == null ? b.GetComponentInChildren<TMP_Text>(false) : null;
                 string l = Plain(t != null ? t.text : tt != null ? tt.text : "");
-                if (!string.Equals(l, label, StringComparison.OrdinalIgnoreCase) || !b.isActiveAndEnabled || !b.IsInteractable()) continue;
+                if (!string.Equals(l, label, StringComparison.OrdinalIgnoreCase) || !b.isActiveAndEnabled || !b.IsInteractable() || skip-- > 0) continue;
                 // A click selects what it presses, as the event system does with the mouse.
                 if (UnityEngine.EventSystems.EventSystem.current != null) UnityEngine.EventSystems.EventSystem.current.SetSelectedGameObject(b.gameObject);
                 b.onClick.Invoke();

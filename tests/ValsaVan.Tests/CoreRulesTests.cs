@@ -545,7 +545,8 @@ public class CoreRulesTests
     public void MapCyclesSafeNamesSaveListAndLoadBack()
     {
         foreach (var (name, safe) in new[] { ("My Cycle!", "My Cycle"), ("../etc/pass.wd", "etcpasswd"), ("  Ünï-co_de 2 ", "Ünï-co_de 2"),
-            (" .. ", "Default"), (null, "Default"), (new string('x', 60), new string('x', 48)) })
+            (" .. ", "Default"), (null, "Default"), (new string('x', 60), new string('x', 48)),
+            (new string('x', 47) + " y", new string('x', 47)) })   // no trailing space after the cut: Load finds what Save wrote
             Assert.Equal(safe, MapCycleStore.SafeName(name));
 
         FieldInfo dirField = typeof(ValsaVanPlugin).GetField("ConfigDir", BindingFlags.Static | BindingFlags.NonPublic);

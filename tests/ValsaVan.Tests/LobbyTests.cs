@@ -41,6 +41,28 @@ namespace ValsaVan.Tests
             Assert.True(bob.Shows("Bob: hello from bob"));
             Chat("hi bob");
             Assert.True(bob.Shows("Alice: hi bob"));
+            for (int i = 0; i < Cfg.AntiSpamMessagesPer10s.Value; i++) Chat("spam " + i);
+            Assert.True(Game.Until(() => Game.Shows("Slow down")));
+
+            // A live edit reaches the guest, and a changed rule asks everyone to ready again.
+            Assert.True(Game.S.Find(b.Conn).Ready);
+            Game.Click("EDIT SETTINGS", "< #5", "APPLY SETTINGS");
+            Assert.True(bob.Shows("BOTS 19 vs 20"));
+            Assert.False(Game.S.Find(b.Conn).Ready);
+        }
+
+        [Fact]
+        public void With_auto_start_the_match_starts_once_every_guest_is_ready()
+        {
+            Game.HostLan(m => m.AutoStartReady = true);
+            using var bob = new Peer("Bob", 76561190000000002UL);
+            bob.JoinLan();
+            Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
+            Game.Run(1);
+            Assert.Equal(Phase.Lobby, Game.S.Phase);
+            bob.Send("click READY");
+            Assert.True(Game.Until(() => Game.S.Phase != Phase.Lobby, 10));
+            Assert.True(bob.WaitFor("loading Island"));
         }
 
         [Fact]

@@ -28,6 +28,7 @@ namespace ValsaVan.Tests
             RvPlayer b = Game.S.Players.First(p => p.Name == "Bob");
             Assert.True(bob.Shows("Alice  [HOST]"));
             Assert.Contains("Bob", bob.Screen());
+            Assert.Contains("LanRecent = 127.0.0.1", System.IO.File.ReadAllText(System.IO.Path.Combine(bob.ConfigDir, ValsaVanPlugin.Guid + ".cfg")));
 
             bob.Send("click READY");
             Assert.True(Game.Until(() => Game.S.Find(b.Conn).Ready));

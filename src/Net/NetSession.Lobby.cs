@@ -424,16 +424,21 @@ namespace ValsaVan.Net
         void Reply(RvPlayer p, string text)
         {
             if (p.Conn == HostConn) { InGameUi.SystemChat(text); return; }
+            SendTo(p.Conn, Pk.Chat, SystemLine(text), true);
+        }
+
+        // A chat line with no sender is a system line.
+        PWriter SystemLine(string text)
+        {
             PWriter w = W(); w.Str("", 1024); w.U8(0); w.Bool(false); w.Str(text, 1024);
-            SendTo(p.Conn, Pk.Chat, w, true);
+            return w;
         }
 
         /// <summary>A system line to everyone, the host's own chat included.</summary>
         public void Announce(string text)
         {
             if (!IsHost) return;
-            PWriter w = W(); w.Str("", 1024); w.U8(0); w.Bool(false); w.Str(text, 1024);
-            SendToAll(Pk.Chat, w, true);
+            SendToAll(Pk.Chat, SystemLine(text), true);
             InGameUi.SystemChat(text);
         }
 

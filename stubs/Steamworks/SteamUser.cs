@@ -1,5 +1,6 @@
-// Stand-in for Steamworks.NET: SteamUser (own id, voice) and SteamFriends. The microphone yields
-// silence while recording; "compressed" voice is raw 16-bit PCM that DecompressVoice passes through.
+// Stand-in for Steamworks.NET: SteamUser (own id, voice) and SteamFriends. The microphone records
+// silence, 16-bit samples at 8000 Hz; GetVoice compresses them to 8-bit mu-law (8000 bytes a second),
+// which DecompressVoice expands back to 16-bit PCM at the asked-for rate.
 using System;
 using System.Diagnostics;
 
@@ -7,8 +8,8 @@ namespace Steamworks
 {
     public static class SteamUser
     {
-        // The rate the stand-in microphone records at (older Steam clients report 11025 as optimal).
-        private const int VoiceSampleRate = 11025;
+        // The rate the stand-in microphone records at; mu-law makes one byte of each sample.
+        private const int VoiceSampleRate = 8000;
 
         private static bool _recording;
         private static long _readUpTo;   // Stopwatch timestamp up to which the microphone has been read
@@ -43,13 +44,14 @@ namespace Steamworks
             long now = Stopwatch.GetTimestamp();
             long samples = (now - _readUpTo) * VoiceSampleRate / Stopwatch.Frequency;
             if (samples <= 0) return EVoiceResult.k_EVoiceResultNoData;
-            long room = Math.Min(cbDestBufferSize, pDestBuffer?.Length ?? 0) / 2;
+            long room = Math.Min(cbDestBufferSize, pDestBuffer?.Length ?? 0);
             if (room <= 0) return EVoiceResult.k_EVoiceResultBufferTooSmall;
             // What does not fit is dropped, so the microphone never falls behind the clock.
             if (samples > room) { samples = room; _readUpTo = now; }
             else _readUpTo += samples * Stopwatch.Frequency / VoiceSampleRate;
-            Array.Clear(pDestBuffer, 0, (int)samples * 2);
-            nBytesWritten = (uint)samples * 2;
+            var recorded = new short[samples];   // the microphone hears silence
+            for (int i = 0; i < samples; i++) pDestBuffer[i] = MuLaw(recorded[i]);
+            nBytesWritten = (uint)samples;
             return EVoiceResult.k_EVoiceResultOK;
         }
 
@@ -57,30 +59,42 @@ namespace Steamworks
         {
             SteamAPI.Need();
             nBytesWritten = 0;
-            int inSamples = (int)Math.Min(cbCompressed, (uint)(pCompressed?.Length ?? 0)) / 2;
+            int inSamples = (int)Math.Min(cbCompressed, (uint)(pCompressed?.Length ?? 0));
             if (inSamples == 0) return EVoiceResult.k_EVoiceResultNoData;
             int rate = nDesiredSampleRate > 0 ? (int)nDesiredSampleRate : VoiceSampleRate;
             int outSamples = (int)((long)inSamples * rate / VoiceSampleRate);
             nBytesWritten = (uint)outSamples * 2;
             if (nBytesWritten > Math.Min(cbDestBufferSize, (uint)(pDestBuffer?.Length ?? 0))) return EVoiceResult.k_EVoiceResultBufferTooSmall;
-            if (rate == VoiceSampleRate)
-            {
-                Buffer.BlockCopy(pCompressed, 0, pDestBuffer, 0, outSamples * 2);
-                return EVoiceResult.k_EVoiceResultOK;
-            }
-            // Linear resampling from the recording rate to the asked-for rate.
+            // Expanded, then linearly resampled from the recording rate to the asked-for rate.
             double step = (double)VoiceSampleRate / rate;
             for (int i = 0; i < outSamples; i++)
             {
                 double pos = i * step;
                 int i0 = Math.Min((int)pos, inSamples - 1), i1 = Math.Min(i0 + 1, inSamples - 1);
                 double frac = pos - i0;
-                short s0 = BitConverter.ToInt16(pCompressed, i0 * 2), s1 = BitConverter.ToInt16(pCompressed, i1 * 2);
+                short s0 = Linear(pCompressed[i0]), s1 = Linear(pCompressed[i1]);
                 short v = (short)Math.Round(s0 + (s1 - s0) * frac);
                 pDestBuffer[i * 2] = (byte)v;
                 pDestBuffer[i * 2 + 1] = (byte)(v >> 8);
             }
             return EVoiceResult.k_EVoiceResultOK;
+        }
+
+        // G.711 mu-law: sign, a 3-bit segment and a 4-bit step of the biased magnitude, inverted.
+        private static byte MuLaw(short pcm)
+        {
+            int sign = pcm < 0 ? 0x80 : 0;
+            int mag = Math.Min(Math.Abs((int)pcm), 32635) + 0x84;
+            int seg = 7;
+            for (int mask = 0x4000; (mag & mask) == 0 && seg > 0; mask >>= 1) seg--;
+            return (byte)~(sign | (seg << 4) | ((mag >> (seg + 3)) & 0x0F));
+        }
+
+        private static short Linear(byte mu)
+        {
+            int b = ~mu & 0xFF;
+            int mag = ((((b & 0x0F) << 3) + 0x84) << ((b >> 4) & 0x07)) - 0x84;
+            return (short)((b & 0x80) != 0 ? -mag : mag);
         }
     }
 

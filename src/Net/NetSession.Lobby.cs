@@ -81,9 +81,13 @@ namespace ValsaVan.Net
             bool changed = ReadyCore.MatchChanged(Settings, s);
             Settings = s;
             Settings.MaxPlayers = NetScale.ClampMaxPlayers(s.MaxPlayers, Players.Count);
-            // A different map, mode or rule set asks everyone to ready again.
+            // A different map, mode or rule set asks everyone to ready again, and is what the next
+            // launch takes instead of a vote's waiting result.
             if (changed)
+            {
+                VoteManager.ClearPending();
                 foreach (RvPlayer p in Players.Where(x => x.Ready)) { p.Ready = false; BroadcastPlayer(p); }
+            }
             BroadcastLobbyState();
             RefreshLobbyMeta();
             Notify();

@@ -71,6 +71,8 @@ namespace ValsaVan.Net
 
         public static bool Active => _stage == VoteStage.Open || _stage == VoteStage.Runoff || _stage == VoteStage.HostPick;
         public static bool HasPending => _pending != null;
+        /// <summary>A waiting result's "loads in N s" countdown runs (host).</summary>
+        public static bool CountingDown => _pending != null && Timing.IsRunning(_launchLoop);
 
         static string StatsPath => Path.Combine(Paths.ConfigPath, "ValsaVan_VoteStats.txt");
 
@@ -417,7 +419,7 @@ namespace ValsaVan.Net
                     net.Settings.MapName = l.Map;
                     net.Settings.ModeName = l.Mode;
                     // Stored as pending so the lobby's next launch uses the vote's result through
-                    // TakePending.
+                    // TakePending, until the host changes the lobby's settings.
                     _pending = l;
                     net.BroadcastLobbyState();
                     net.RefreshLobbyMeta();
@@ -506,7 +508,8 @@ namespace ValsaVan.Net
         /// <summary>The load about to run, without consuming it.</summary>
         public static LaunchInfo PeekPending() => _pending;
 
-        /// <summary>ESC on the load screen (host): stop the countdown AND the fallback -
+        /// <summary>The host's ESC on the load countdown, or a later change of the lobby's settings:
+        ///  stop the countdown AND the fallback -
         ///  the launch falls back to the lobby's own map/mode/options.</summary>
         public static void ClearPending()
         {

@@ -38,9 +38,12 @@ namespace ValsaVan.UI
         public static bool Typing => I != null && I._typing;
 
         /// <summary>True while chat or the vote panel holds the keyboard, and for the same press
-        /// that closed them, so Enter cannot both finish the message and act in the game.</summary>
+        /// that closed them, so Enter cannot both finish the message and act in the game; and for
+        /// the host's ESC that stops a vote result's load countdown.</summary>
         public static bool BlockGameInput =>
-            I != null && ChatRules.ShouldBlockGameInput(I._typing || I._votePanelOpen, Time.frameCount, I._closedFrame);
+            I != null && (EscStopsLoad || ChatRules.ShouldBlockGameInput(I._typing || I._votePanelOpen, Time.frameCount, I._closedFrame));
+        // The host's ESC while a vote result counts down to its load stops the countdown.
+        static bool EscStopsLoad => NetSession.I != null && NetSession.I.IsHost && VoteManager.CountingDown && Input.GetKeyDown(KeyCode.Escape);
 
         /// <summary>True when the mouse cursor should be free for the chat box or the vote panel.</summary>
         public static bool ChatWantsCursor =>
@@ -907,6 +910,7 @@ namespace ValsaVan.UI
             if (showList) UpdatePlayerList();
 
             UpdateNameTags(inGame && Cfg.ShowNameTags.Value);
+            if (hotkeysFree && !_votePanelOpen && EscStopsLoad) VoteManager.ClearPending();
             UpdateVote(inGame, hotkeysFree);
             // The voice HUD and the load notice step aside while the list is held, because they
             // share screen space with it.

@@ -55,6 +55,36 @@ namespace ValsaVan.Tests
         }
 
         [Fact]
+        public void After_a_lobby_vote_a_later_host_change_of_the_map_is_what_START_MATCH_loads()
+        {
+            Game.HostLan(m => { m.UseCycle = false; m.Vote.What = VoteWhat.Map; m.Vote.EndEarly = false; });
+            Game.Click("VOTE", "START VOTE");
+            Game.Click(Row(0), "END NOW");
+            Assert.True(VoteManager.HasPending);
+            string other = new[] { "River", "Island" }.First(x => x != Game.S.Settings.MapName);
+            MatchSettings m = Game.S.Settings.Clone();
+            m.MapName = other;
+            Game.S.HostUpdateSettings(m);
+            Game.Click("LOBBY", "START MATCH");
+            Assert.True(Game.Until(() => Game.S.InGame));
+            Assert.Equal(other, Game.S.Current.Map);
+        }
+
+        [Fact]
+        public void The_hosts_escape_stops_a_vote_results_load_countdown_and_nothing_else()
+        {
+            Game.HostLan(m => { m.UseCycle = false; m.Vote.What = VoteWhat.Map; m.Vote.EndEarly = false; m.Vote.AutoStart = true; });
+            Game.Click("VOTE", "START VOTE");
+            Game.Click(Row(0), "END NOW");
+            Assert.True(VoteManager.CountingDown);
+            Game.Key(KeyCode.Escape);
+            Assert.False(VoteManager.HasPending);
+            Game.Run(6);
+            Assert.Equal(Phase.Lobby, Game.S.Phase);
+            Assert.False(Game.Shows("Close this lobby?"));
+        }
+
+        [Fact]
         public void The_win_opens_the_end_of_match_vote_and_its_winner_loads()
         {
             Game.HostLan(m => { m.UseCycle = false; m.Vote.AtEnd = true; m.Vote.What = VoteWhat.Combined; });
@@ -79,7 +109,7 @@ namespace ValsaVan.Tests
 
             bob.Send("press U", "type !nominate River", "press Tab");
             Assert.True(Game.Until(() => Game.Shows("Bob nominated River for the next vote.")));
-            Assert.Contains("River", VoteManager.View.NomTitles);
+            Assert.True(Game.Until(() => VoteManager.View.NomTitles.Contains("River")));
             bob.Send("press U", "type !rtv", "press Tab");
             Assert.True(bob.Shows("Bob wants to change the map (1/2)"));
             Assert.False(VoteManager.Active);

@@ -15,6 +15,7 @@ namespace ValsaVan.Net
     public sealed partial class NetSession
     {
         float _loadDeadline;
+        int _wonBy = -1;                        // host: the team that won this round, -1 while it runs
 
         // ================================================================ what to launch
 
@@ -110,7 +111,7 @@ namespace ValsaVan.Net
         {
             Current = l;
             Phase = Phase.Loading;
-            MatchGo = false; NextMapAt = 0f;
+            MatchGo = false; NextMapAt = 0f; _wonBy = -1;
             GameModeInfo mode = FindMode(l.Mode);
             ApplyOptions(mode, l.Options);
             var p = new GameModeParameters
@@ -184,17 +185,19 @@ namespace ValsaVan.Net
             if (Phase == Phase.InGame) SendState(p); else p.NeedsState = true;
         }
 
-        // A loaded client gets the soldiers, vehicles, game state and vote; a player who came after the
-        // host's start gets a soldier first.
+        // A loaded client gets the players, soldiers, vehicles, game state, vote and a win already
+        // decided; a player who came after the host's start gets a soldier first.
         void SendState(RvPlayer p)
         {
             p.NeedsState = false;
             if (NetActors.Get(p.ActorId) == null) NetActors.AddLatePlayer(p);
+            foreach (RvPlayer q in Players) { PWriter w = W(); q.Write(w); SendTo(p.Conn, Pk.PlayerUpsert, w, true); }
             NetActors.SendFullStateTo(p.Conn);
             NetVehicles.SendFullStateTo(p.Conn);
             NetGameState.SendFullStateTo(p.Conn);
             VoteManager.SendStateTo(p);
             if (MatchGo) SendTo(p.Conn, Pk.MatchGo, W(), true);
+            if (_wonBy >= 0) { PWriter w = W(); w.I32(_wonBy); SendTo(p.Conn, Pk.Win, w, true); }
         }
 
         // Host, every frame: the load wait, then MatchGo; the automatic next map.
@@ -220,6 +223,7 @@ namespace ValsaVan.Net
         public void OnHostMatchWon(int team)
         {
             if (!IsHost) return;
+            _wonBy = team;
             bool taken = VoteManager.OnMatchWon();
             if (!taken && Settings.UseCycle && Settings.Cycle.Count > 0 && Settings.AutoNext > 0)
                 NextMapAt = Time.unscaledTime + Settings.AutoNext;

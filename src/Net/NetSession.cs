@@ -276,7 +276,8 @@ namespace ValsaVan.Net
                 case Pk.LobbyCmd: HostLobbyCmd(p, ref r); break;
                 case Pk.Chat: { r.Str(); r.U8(); bool team = r.Bool(); HostChat(p, r.Str(), team); break; }
                 case Pk.Loaded: HostLoaded(p); break;
-                case Pk.ActorSnap: NetActors.ServerReceiveSnap(p, ref r); break;
+                // A late joiner's stream may start before his Loaded made his soldier here: not a cheat.
+                case Pk.ActorSnap: if (NetActors.Get(p.ActorId) != null) NetActors.ServerReceiveSnap(p, ref r); break;
                 case Pk.ActorSpawn: NetActors.ServerReceiveSpawn(p, ref r, raw); break;
                 case Pk.ActorDeath: NetActors.ServerReceiveDeath(p, ref r, raw); break;
                 case Pk.SeatEvent: NetVehicles.ServerReceiveSeat(p, ref r, raw); break;

@@ -79,6 +79,20 @@ namespace ValsaVan.Tests
         }
     
 
+        [Fact]
+        public void A_joiner_after_the_win_sees_the_result_and_who_is_loaded()
+        {
+            Game.HostLan(m => { m.UseCycle = false; m.Vote.AtEnd = false; });
+            Game.Click("START MATCH");
+            Assert.True(Game.Until(() => Game.S.MatchGo));
+            GameModeBase.activeGameMode.Win(1);
+            using var bob = JoinedGuest();
+            Assert.True(bob.Shows("RAVEN WINS!"));
+            bob.Send("hold P");
+            Assert.True(bob.Shows("Alice  HOST"));
+            Assert.DoesNotContain(bob.Screen(), l => l.StartsWith("Alice") && l.Contains("loading"));
+        }
+
         [Theory]
         [InlineData(1, AiActorController.SkillLevel.Noob)]
         [InlineData(3, AiActorController.SkillLevel.Pro)]

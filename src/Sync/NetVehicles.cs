@@ -623,7 +623,9 @@ namespace ValsaVan.Sync
 
         public static void OnOwnedLeftSeat(Actor a)
         {
-            if (!_started || NetGuard.Active || a == null) return;
+            // Reported inside NetGuard too: a wreck from the network throws the owner's own soldier
+            // out, and only puppets' moves would echo.
+            if (!_started || a == null) return;
             NetActor n = NetActors.Get(a);
             if (n == null || n.Puppet) return;
             // For a leave event the vehicle and seat fields are zero placeholders. Receivers read
@@ -699,8 +701,7 @@ namespace ValsaVan.Sync
         {
             NetActor n = NetActors.Get(r.U16());
             if (n == null || n.Puppet || n.Actor == null) return;
-            // The leave runs inside the guard, so the forced dismount is not reported back as a
-            // fresh seat event.
+            // The leave is reported like any other, so the soldier is on foot on the host too.
             using (NetGuard.Scope guard = NetGuard.Enter()) { if (n.Actor.seat != null) n.Actor.LeaveSeat(false); }
             InGameUi.Toast("That seat is already taken.", 2.5f);
         }

@@ -122,6 +122,23 @@ namespace ValsaVan.Tests
         }
 
         [Fact]
+        public void A_guest_thrown_out_of_a_wreck_is_out_of_its_seat_on_the_host_too()
+        {
+            Game.HostLan(m => { m.Bots0 = 0; m.Bots1 = 0; });
+            using var bob = StartWithGuest(76561190000000405UL);
+            NetActor puppet = NetActors.All.First(a => a.Name == "Bob");
+            Assert.True(Game.Until(() => !puppet.Actor.dead));
+            Vehicle jeep = ActorManager.instance.vehicles.First();
+            jeep.transform.position = puppet.Actor.Position() + new Vector3(1.5f, 0f, 0f);
+            Game.Run(1);
+            bob.Send("press E");
+            Assert.True(Game.Until(() => puppet.Actor.seat != null));
+            jeep.Damage(new DamageInfo { healthDamage = 5000f, sourceActor = GameStandIn.Player });
+            Assert.True(jeep.dead);
+            Assert.True(Game.Until(() => puppet.Actor.seat == null));
+        }
+
+        [Fact]
         public void A_health_edit_reported_to_a_banning_host_bans_the_player_for_good()
         {
             Game.Fresh();

@@ -153,8 +153,12 @@ namespace ValsaVan
         {
             if (string.IsNullOrEmpty(s)) return string.Empty;
             // Removing inner noparse tags keeps user text from closing the wrapper early and
-            // injecting markup.
-            return "<noparse>" + System.Text.RegularExpressions.Regex.Replace(s, @"</?\s*noparse\s*>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase) + "</noparse>";
+            // injecting markup; removal repeats until none is left, since a removal can join the
+            // pieces around it into a new tag.
+            string prev;
+            do { prev = s; s = System.Text.RegularExpressions.Regex.Replace(prev, @"</?\s*noparse\s*>", string.Empty, System.Text.RegularExpressions.RegexOptions.IgnoreCase); }
+            while (s != prev);
+            return "<noparse>" + s + "</noparse>";
         }
 
         // Compose a rendered chat line as TMP markup: colored sender then escaped text.

@@ -142,7 +142,11 @@ namespace ValsaVan.Net
             if (string.IsNullOrEmpty(text)) return "";
             var sb = new System.Text.StringBuilder(text.Length);
             foreach (char c in text) if (!char.IsControl(c)) sb.Append(c);
-            string s = System.Text.RegularExpressions.Regex.Replace(sb.ToString(), "<[^<>]*>", "").Trim();
+            // Removal repeats until no tag is left, since a removal can join the pieces around it
+            // into a new tag.
+            string s = sb.ToString(), prev;
+            do { prev = s; s = System.Text.RegularExpressions.Regex.Replace(prev, "<[^<>]*>", ""); } while (s != prev);
+            s = s.Trim();
             if (s.Length > maxLength) s = s.Substring(0, maxLength).Trim();
             return s;
         }

@@ -80,6 +80,8 @@ public class CoreRulesTests
         Assert.Equal("", C.EscapeTmp(null));
         Assert.Equal("<noparse>a<b>x</noparse>", C.EscapeTmp("a</noparse><b>x"));
         Assert.Equal("<noparse>ab</noparse>", C.EscapeTmp("a</ NoParse >b<noparse>"));
+        Assert.Equal("<noparse><b>x</noparse>", C.EscapeTmp("</nopa<noparse>rse><b>x"));
+        Assert.Equal("Bob", NetSession.Sanitize("<<b>b>Bob", 32));
         Assert.Equal("<color=#FF0000>[TEAM] <noparse>Bob</noparse></color>: <noparse>hi</noparse>", C.FormatPlayerLine("Bob", "#FF0000", "hi", true));
         Assert.Equal("<color=#0F0><noparse>B<i></noparse></color>: <noparse></noparse>", C.FormatPlayerLine("B<i></noparse>", "#0F0", "</noparse>", false));
         Assert.Equal("<color=#FFCC40><noparse>x</noparse></color>", C.FormatSystemLine("x"));

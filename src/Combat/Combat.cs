@@ -333,6 +333,27 @@ namespace ValsaVan.Combat
             return Vector3.Distance(p, new Vector3(root.x, cy, root.z));
         }
 
+        /// <summary>
+        /// Rewind is half the ping (ping capped at 1 s) plus the interpolation delay, never more
+        /// than the lag-compensation window; e.g. 200 ms ping and 100 ms delay gives 0.2 s.
+        /// </summary>
+        private static float Rewind(RvPlayer pl) =>
+            Mathf.Min(Mathf.Clamp(pl.Ping / 1000f, 0f, 1f) * 0.5f + Cfg.InterpolationDelayMs.Value / 1000f,
+                Cfg.LagCompensationWindowMs.Value / 1000f);
+
+        /// <summary>
+        /// True when a reported shot origin lies off the attacker's soldier as this host saw it,
+        /// one rewind ago or now, so range and line of sight are never measured from elsewhere.
+        /// Movement during the rewind widens the tolerance, as for the target.
+        /// </summary>
+        private static bool OriginOff(RvPlayer pl, NetActor att, Vector3 origin)
+        {
+            if (att.Actor == null) return false;
+            var past = att.PositionAt(UnityEngine.Time.time - Rewind(pl));
+            var cur = att.Actor.Position();
+            return Mathf.Min(DistToBody(origin, past), DistToBody(origin, cur)) > Cfg.HitTolerance.Value + (cur - past).magnitude + 1f;
+        }
+
         private static bool Reject(string why)
         {
             Rejected++;
@@ -350,22 +371,21 @@ namespace ValsaVan.Combat
             if (now - pl.LastHitWindow > 1f) { pl.LastHitWindow = now; pl.HitsInWindow = 0; }
             if (++pl.HitsInWindow > Cfg.MaxHitsPerSecond.Value) return Reject("hit rate");
 
-            if (q.Health < 0f || float.IsNaN(q.Health) || float.IsInfinity(q.Health)) return Reject("invalid damage");
+            if (q.Health < 0f || float.IsNaN(q.Health) || float.IsInfinity(q.Health) ||
+                q.Balance < 0f || float.IsNaN(q.Balance) || float.IsInfinity(q.Balance)) return Reject("invalid damage");
             // Example: 50 base damage with multiplier 2 gives a cap of 101; splash raises it to at
-            // least 400 times the multiplier.
+            // least 400 times the multiplier. Balance damage is held to the same cap.
             float cap = WeaponDamage(att.Actor) * Cfg.MaxDamagePerHitMultiplier.Value + 1f;
             if (q.Splash) cap = Mathf.Max(cap, 400f * Cfg.MaxDamagePerHitMultiplier.Value);
             if (q.Health > cap) return Reject("damage " + q.Health.ToString("0") + " > " + cap.ToString("0"));
+            if (q.Balance > cap) return Reject("balance damage " + q.Balance.ToString("0") + " > " + cap.ToString("0"));
 
+            if (OriginOff(pl, att, q.Origin)) return Reject("origin");
             if (Vector3.Distance(q.Origin, q.Point) > Cfg.MaxWeaponRange.Value) return Reject("range");
 
             if (tgt != null && tgt.Actor != null)
             {
-                // Rewind is half the ping (ping capped at 1 s) plus the interpolation delay, never
-                // more than the lag-compensation window; e.g. 200 ms ping and 100 ms delay gives
-                // 0.2 s.
-                float rewind = Mathf.Min(Mathf.Clamp(pl.Ping / 1000f, 0f, 1f) * 0.5f + Cfg.InterpolationDelayMs.Value / 1000f,
-                    Cfg.LagCompensationWindowMs.Value / 1000f);
+                float rewind = Rewind(pl);
                 var past = tgt.PositionAt(now - rewind);
                 var cur = tgt.Actor.Position();
                 // Movement during the rewind widens the tolerance, and the hit may match either
@@ -510,7 +530,7 @@ namespace ValsaVan.Combat
                     Security.AntiCheat.AddViolation(from, 1, "vehicle damage cap");
                     return;
                 }
-                if (Vector3.Distance(q.Origin, q.Point) > Cfg.MaxWeaponRange.Value)
+                if (OriginOff(from, att, q.Origin) || Vector3.Distance(q.Origin, q.Point) > Cfg.MaxWeaponRange.Value)
                 {
                     Security.AntiCheat.AddViolation(from, 1, "vehicle damage range");
                     return;

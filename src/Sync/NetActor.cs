@@ -84,6 +84,8 @@ namespace ValsaVan.Sync
             if (HistCount == 0) { return Actor != null ? Actor.Position() : Vector3.zero; }
             // Double modulo keeps the index in 0..Hist-1 when HistHead is 0, giving 63.
             int newest = ((HistHead - 1) % Hist + Hist) % Hist;
+            // Newer than the history: the newest fix.
+            if (t > HistT[newest]) return HistPos[newest];
             Vector3 oldest = HistPos[newest];
             for (int i = 0; i < HistCount - 1; i++)
             {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using ValsaVan.Combat;
 using ValsaVan.Net;
 using ValsaVan.Sync;
 using ValsaVanHost;
@@ -136,6 +137,33 @@ namespace ValsaVan.Tests
             jeep.Damage(new DamageInfo { healthDamage = 5000f, sourceActor = GameStandIn.Player });
             Assert.True(jeep.dead);
             Assert.True(Game.Until(() => puppet.Actor.seat == null));
+        }
+
+        [Fact]
+        public void A_guests_hit_counts_only_from_its_own_soldier_and_with_sane_damage()
+        {
+            Game.HostLan(m => { m.Bots0 = 0; m.Bots1 = 1; });
+            using var bob = StartWithGuest(76561190000000406UL);
+            NetActor shooter = NetActors.All.First(a => a.Name == "Bob"), bot = NetActors.All.First(a => !a.IsPlayer);
+            Assert.True(Game.Until(() => !shooter.Actor.dead && !bot.Actor.dead));
+            bot.Actor.transform.position = shooter.Actor.Position() + new Vector3(60f, 0f, 0f);
+            Game.Run(1);
+            RvPlayer from = Game.S.Players.First(p => p.Name == "Bob");
+            bool Accepted(Vector3 origin, float balance)
+            {
+                int before = HitValidation.Accepted;
+                var w = new PWriter();
+                new DamageReq { Attacker = shooter.Id, Target = bot.Id, Health = 10f, Balance = balance, Dir = Vector3.forward,
+                                Point = bot.Actor.CenterPosition(), Origin = origin }.Write(w);
+                var r = new PReader(w.Segment);
+                HitValidation.ServerReceiveDamageRequest(from, ref r);
+                return HitValidation.Accepted > before;
+            }
+            Assert.True(Accepted(shooter.Actor.CenterPosition(), 10f));
+            Assert.False(Accepted(bot.Actor.CenterPosition() - new Vector3(2f, 0f, 0f), 10f));
+            Assert.Equal("origin", HitValidation.LastReject);
+            Assert.False(Accepted(shooter.Actor.CenterPosition(), float.NaN));
+            Assert.False(Accepted(shooter.Actor.CenterPosition(), 1e9f));
         }
 
         [Fact]

@@ -177,6 +177,16 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void PositionHistoryInterpolatesAndHoldsItsEnds()
+    {
+        var a = new ValsaVan.Sync.NetActor();
+        a.Record(1, Vector3.zero); a.Record(2, new Vector3(10, 0, 0));
+        Assert.Equal(5f, a.PositionAt(1.5f).x, 3);
+        Assert.Equal(0f, a.PositionAt(0.5f).x);
+        Assert.Equal(10f, a.PositionAt(3f).x);
+    }
+
+    [Fact]
     public void LastStandAndSpawning()
     {
         bool End(bool applies = true, bool host = true, bool ever = true, int alive = 0, int total = 4, bool ended = false, bool over = false)

@@ -37,9 +37,9 @@ namespace ValsaVan.Net
         public static int NextCycleEntry(int current, int count, Func<int, bool> playable)
         {
             if (count <= 0) return -1;
-            // An out-of-range 'current' is clamped into the cycle, so a negative index starts the
-            // search at entry 0.
-            int start = Math.Max(0, Math.Min(current, count - 1));
+            // An out-of-range 'current' is clamped, so a negative index starts the search at
+            // entry 0.
+            int start = Math.Max(-1, Math.Min(current, count - 1));
             // Runs 'count' steps so the current entry itself is checked last; -1 when nothing is
             // playable.
             for (int step = 1; step <= count; step++)

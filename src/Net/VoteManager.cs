@@ -593,8 +593,9 @@ namespace ValsaVan.Net
             _matchStartedAt = -1; _matchOver = false;
             if (_loop.IsValid) Timing.KillCoroutines(_loop);
             if (_launchLoop.IsValid) Timing.KillCoroutines(_launchLoop);
-            // _lastOpenedSeen is reset so the next vote announces itself whatever its id.
-            View = new VoteSnapshot(); _viewAt = Time.unscaledTime; _lastOpenedSeen = 0;
+            // _lastOpenedSeen and _reportedFor are reset so the next vote, from whichever host,
+            // announces itself and gets its missing maps reported whatever its id.
+            View = new VoteSnapshot(); _viewAt = Time.unscaledTime; _lastOpenedSeen = 0; _reportedFor = 0;
             Raise();
         }
 

@@ -85,6 +85,36 @@ namespace ValsaVan.Tests
         }
 
         [Fact]
+        public void A_guest_reports_the_map_it_lacks_to_each_host_it_joins_in_turn()
+        {
+            Game.Fresh();
+            ModInformation pack = ModManager.instance.mods.First(m => m.title == "Desert Outpost Pack");
+            pack.enabled = false;
+            Cfg.WorkshopWindow.Value = false;   // the missing-content window stays unseen for the other tests
+            try
+            {
+                // Each new host's first vote has the same id.
+                for (ulong i = 0; i < 2; i++)
+                {
+                    Game.Fresh();
+                    using var hank = new Peer("Hank", 76561190000000193UL + i);
+                    hank.Send("click PLAY", "click ONLINE", "wait 0.3", "click HOST GAME", "wait 0.3", "click <");
+                    Assert.True(hank.Shows("LAN (NO STEAM LOBBY)"));
+                    hank.Send("click CREATE LOBBY");
+                    Assert.True(hank.Shows("[START MATCH]"));
+                    Game.Click("PLAY", "ONLINE", "DIRECT CONNECT");
+                    EngineLoop.TypeText("127.0.0.1");
+                    Game.Run(0.1);
+                    Game.Click("OK", "OK");
+                    Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
+                    hank.Send("click VOTE", "wait 0.3", "click START VOTE");
+                    Assert.True(Game.Until(() => VoteManager.View.Ballots.SelectMany(b => b.Cands).Any(c => c.Map == "Desert Outpost" && c.Missing == 1), 15));
+                }
+            }
+            finally { pack.enabled = true; Cfg.WorkshopWindow.Value = true; }
+        }
+
+        [Fact]
         public void The_win_opens_the_end_of_match_vote_and_its_winner_loads()
         {
             Game.HostLan(m => { m.UseCycle = false; m.Vote.AtEnd = true; m.Vote.What = VoteWhat.Combined; });

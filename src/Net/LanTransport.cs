@@ -369,6 +369,8 @@ public sealed class LanTransport : RvTransport {
     };
     LastClientDisconnectReason = reason;
     _clientPeer = null;
+    // The dropped client's socket and thread go with it, so a retry does not orphan them.
+    if (_client != null) { try { _client.Stop(false); } catch { } _client = null; }
     if (_clientState != LocalConnectionState.Stopped) { SetClientState(LocalConnectionState.Stopping); SetClientState(LocalConnectionState.Stopped); }
   }
 

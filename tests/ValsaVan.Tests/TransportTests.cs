@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -53,6 +54,9 @@ public class TransportTests
         return reason;
     }
 
+    // The sockets this process holds open.
+    static int Sockets() => Directory.GetFiles("/proc/self/fd").Count(f => new FileInfo(f).LinkTarget?.StartsWith("socket:") == true);
+
     [Fact]
     public void LanCarriesPacketsBothWaysAndRefusesForeignClients()
     {
@@ -72,6 +76,7 @@ public class TransportTests
             guest.ClientManager.RegisterBroadcast<RvPacket>((p, ch) => atGuest = (p.Kind, p.Data.ToArray()));
 
             Assert.True(host.ServerManager.StartConnection());
+            int sockets = Sockets();
             guest.TransportManager.Transport.SetClientAddress("127.0.0.1");
             Assert.True(guest.ClientManager.StartConnection());
             Assert.True(Pump(() => guest.ClientManager.Connection.IsActive), "the guest never joined");
@@ -86,6 +91,11 @@ public class TransportTests
             Assert.Equal(sent, atHost.Value.Bytes);
             Assert.Equal(42, atGuest.Value.Kind);
             Assert.Equal(sent, atGuest.Value.Bytes);
+
+            // The host closes the guest's connection: the guest's socket goes with it.
+            host.TransportManager.Transport.StopConnection(guest.ClientManager.Connection.ClientId, true);
+            Assert.True(Pump(() => !guest.ClientManager.Started), "the guest was not dropped");
+            Assert.Equal(sockets, Sockets());
 
             Assert.Equal("Not a ValsaVan LAN client.", Refusal("Some-Other-Game", 8));
             Assert.StartsWith("Version mismatch", Refusal(LanTransport.ConnectKey, 7));

@@ -1124,7 +1124,7 @@ namespace ValsaVan.UI
 
             // host mute and microphone state are separate; a mute must be visible even
             // while not transmitting.
-            var me = NetSession.I.Me;
+            var me = inGame ? NetSession.I.Me : null;
             bool muted = me != null && me.VoiceMuted;
             bool mike = VoiceChat.Mode == VoiceTalkMode.OpenMic;
             bool toggleOn = VoiceChat.ToggledOn;
@@ -1337,7 +1337,7 @@ namespace ValsaVan.UI
             // Only the host can change the map or return to the lobby.
             UiKit.SetActive(_endLobby, ns.IsHost);
             UiKit.SetActive(_endNext, ns.IsHost);
-            UiKit.SetText(_endNext, (ns.Settings.UseCycle && ns.Settings.Cycle.Count > 0) ? "NEXT MAP" : "PLAY AGAIN");
+            UiKit.SetText(_endNext, _endNextLabel = (ns.Settings.UseCycle && ns.Settings.Cycle.Count > 0) ? "NEXT MAP" : "PLAY AGAIN");
             _endPanel.gameObject.SetActive(true);
         }
 

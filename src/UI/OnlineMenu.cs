@@ -464,11 +464,12 @@ namespace ValsaVan.UI
 
         static async void RefreshBrowser()
         {
+            // _refreshing keeps a second query from starting while one is awaited. It is checked
+            // before the try, so a refused call does not clear it in finally.
+            if (_refreshing || _page == null) return;
+            string failed = null;
             try
             {
-                // _refreshing keeps a second query from starting while one is awaited. It is
-                // cleared in finally, including on the early returns.
-                if (_refreshing || _page == null) return;
                 // Probing here restarts the 3 s LAN probe timer, so the timed probe in LanTick
                 // does not repeat it at once.
                 LanDiscovery.Probe(); _nextLanProbe = Time.unscaledTime + 3;   // LAN games appear with the SERVER BROWSER, no extra step
@@ -476,12 +477,13 @@ namespace ValsaVan.UI
                 if (!NetSession.SteamReady) { SetStatus("Steam is not running - start Steam and log in to play online."); RebuildList(); return; }
                 _refreshing = true; SetStatus("Searching Steam for ValsaVan lobbies...");
                 try { _rows = await NetSession.I.QueryLobbies(); }
-                catch (Exception ex) { ValsaVanPlugin.Log.LogError("Lobby query: " + ex); _rows = new List<LobbyRow>(); SetStatus("Lobby search failed: " + ex.Message); }
+                catch (Exception ex) { ValsaVanPlugin.Log.LogError("Lobby query: " + ex); _rows = new List<LobbyRow>(); failed = "Lobby search failed: " + ex.Message; }
                 // The next automatic refresh is scheduled at least 1 s ahead, even when the
                 // setting is 0 or negative.
                 _nextAuto = Time.unscaledTime + Mathf.Max(1, Cfg.BrowserAutoRefreshSeconds.Value);
                 if (_page == null) return;          // the game returned to the main menu while Steam answered
                 RebuildList();
+                if (failed != null) SetStatus(failed);   // after the list's own status line, so the failure shows
             }
             catch (Exception e) { ValsaVanPlugin.Log.LogError("ValsaVan browser refresh: " + e); }
             finally { _refreshing = false; }
@@ -1035,8 +1037,8 @@ namespace ValsaVan.UI
             // Clamp runs after every step, so the unbounded += steps of the rows below are pulled
             // back into range.
             Text t = UiKit.Cycler(p, label, d => { step(d); _edit.Vote.Clamp(); RefreshHost(); }, x0, top - h * 0.92f, x1, top - h * 0.06f, 17);
-            // Each row registers a text refresher that RefreshHost runs. The list is never
-            // cleared, so BuildVoting must run only once per widget set.
+            // Each row registers a text refresher that RefreshHost runs. BuildVoting clears the
+            // list, so only the current widget set is refreshed.
             _voteRows.Add(() => t.text = value());
         }
 
@@ -1045,6 +1047,7 @@ namespace ValsaVan.UI
             VoteRules Rules() => _edit.Vote;
 
             Transform p = _hVote;
+            _voteRows.Clear();
             string[] what = { "OFF", "MAP", "GAME MODE", "MAP & MODE (2 ballots)", "MAP + MODE PAIRS" };
             string[] pool = { "ALL MAPS", "BUILT-IN", "CUSTOM (installed)", "MY MAP CYCLE" };
             string[] pick = { "LEAST PLAYED", "RANDOM", "CYCLE ORDER" };

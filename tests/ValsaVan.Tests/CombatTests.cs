@@ -5,7 +5,6 @@ using UnityEngine;
 using ValsaVan.Combat;
 using ValsaVan.Net;
 using ValsaVan.Sync;
-using ValsaVanHost;
 using Xunit;
 
 namespace ValsaVan.Tests
@@ -171,11 +170,8 @@ namespace ValsaVan.Tests
         {
             Game.Fresh();
             using var host = new Peer("Hank", 76561190000000404UL, "[6. AntiCheat]\nAction = Ban\nMaxViolationsBeforeAction = 5\n");
-            host.Send("click PLAY", "click ONLINE", "wait 0.3", "click HOST GAME", "wait 0.3", "click <");
-            Assert.True(host.Shows("LAN (NO STEAM LOBBY)"));
-            host.Send("click CREATE LOBBY");
-            Assert.True(host.Shows("[START MATCH]"));
-            JoinHost();
+            host.HostLan();
+            Game.JoinLan();
             Assert.True(Game.Until(() => Game.S.Online && Game.S.Players.Count == 2, 20));
             host.Send("click START MATCH");
             Assert.True(Game.Until(() => Game.S.MatchGo && GameStandIn.Player != null && !GameStandIn.Player.dead, 20));
@@ -186,17 +182,9 @@ namespace ValsaVan.Tests
             Assert.False(Game.S.Online);
             Assert.Contains(Game.SteamId + " # Alice banned", File.ReadAllText(Path.Combine(host.ConfigDir, "ValsaVan_bans.txt")));
 
-            JoinHost();
+            Game.JoinLan();
             Assert.True(Game.Until(() => Game.Shows("You are banned from this host.")));
             Assert.False(Game.S.Online);
-        }
-
-        static void JoinHost()
-        {
-            Game.Click("PLAY", "ONLINE", "DIRECT CONNECT");
-            HostProgram.Type("127.0.0.1");
-            Game.Run(0.2);
-            Game.Click("OK", "OK");
         }
     }
 }

@@ -90,6 +90,15 @@ namespace ValsaVan.Tests
             Assert.True(Until(() => S.Online && S.IsHost && S.Players.Count == 1));
             if (edit != null) { MatchSettings m = S.Settings.Clone(); edit(m); S.HostUpdateSettings(m); }
         }
+
+        /// <summary>From the main menu, DIRECT CONNECT to this machine.</summary>
+        public static void JoinLan()
+        {
+            Click("PLAY", "ONLINE", "DIRECT CONNECT");
+            HostProgram.Type("127.0.0.1");
+            Run(0.2);
+            Click("OK", "OK");
+        }
     }
 
     /// <summary>The other player: the host program in its own process, driven through its standard input.</summary>
@@ -157,6 +166,15 @@ namespace ValsaVan.Tests
             double end = Environment.TickCount64 + timeout * 1000;
             while (Environment.TickCount64 < end) { if (Screen().Any(l => l.Contains(text))) return true; Game.Run(0.3); }
             return false;
+        }
+
+        /// <summary>From the main menu, hosts a LAN lobby.</summary>
+        public void HostLan()
+        {
+            Send("click PLAY", "click ONLINE", "wait 0.3", "click HOST GAME", "wait 0.3", "click <");
+            Assert.True(Shows("LAN (NO STEAM LOBBY)"));
+            Send("click CREATE LOBBY");
+            Assert.True(Shows("[START MATCH]"));
         }
 
         /// <summary>From the main menu, DIRECT CONNECT to this machine.</summary>

@@ -201,10 +201,7 @@ namespace ValsaVan.Tests
                 carol.Send("click CREATE LOBBY");
                 Assert.True(carol.Shows("[CLOSE LOBBY]"));
 
-                Game.Click("PLAY", "ONLINE", "DIRECT CONNECT");
-                EngineLoop.TypeText("127.0.0.1");
-                Game.Run(0.1);
-                Game.Click("OK", "OK");
+                Game.JoinLan();
                 Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
                 Assert.True(Game.Until(() => Game.Shows("[MISSING CONTENT (1)]")), string.Join("\n", Game.Screen()));
                 Assert.True(Game.Shows("Installed but turned off in MODS"));

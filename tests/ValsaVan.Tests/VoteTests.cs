@@ -98,14 +98,8 @@ namespace ValsaVan.Tests
                 {
                     Game.Fresh();
                     using var hank = new Peer("Hank", 76561190000000193UL + i);
-                    hank.Send("click PLAY", "click ONLINE", "wait 0.3", "click HOST GAME", "wait 0.3", "click <");
-                    Assert.True(hank.Shows("LAN (NO STEAM LOBBY)"));
-                    hank.Send("click CREATE LOBBY");
-                    Assert.True(hank.Shows("[START MATCH]"));
-                    Game.Click("PLAY", "ONLINE", "DIRECT CONNECT");
-                    EngineLoop.TypeText("127.0.0.1");
-                    Game.Run(0.1);
-                    Game.Click("OK", "OK");
+                    hank.HostLan();
+                    Game.JoinLan();
                     Assert.True(Game.Until(() => Game.S.Players.Count == 2, 20));
                     hank.Send("click VOTE", "wait 0.3", "click START VOTE");
                     Assert.True(Game.Until(() => VoteManager.View.Ballots.SelectMany(b => b.Cands).Any(c => c.Map == "Desert Outpost" && c.Missing == 1), 15));

@@ -87,7 +87,7 @@ namespace ValsaVan.Tests
         [Fact]
         public void A_guest_reports_the_map_it_lacks_to_each_host_it_joins_in_turn()
         {
-            Game.Fresh();
+            Game.Boot();
             ModInformation pack = ModManager.instance.mods.First(m => m.title == "Desert Outpost Pack");
             pack.enabled = false;
             Cfg.WorkshopWindow.Value = false;   // the missing-content window stays unseen for the other tests

@@ -334,7 +334,7 @@ namespace ValsaVan
     public sealed class VoiceSlots
     {
         public const float Hold = 0.6f;
-        private readonly Dictionary<int, List<Slot>> _by = new Dictionary<int, List<Slot>>();
+        private readonly Dictionary<int, List<Slot>> _byListener = new Dictionary<int, List<Slot>>();
 
         private sealed class Slot
         {
@@ -346,7 +346,7 @@ namespace ValsaVan
         public bool Admit(int listener, int speaker, float dist, float now, int max)
         {
             List<Slot> slots;
-            if (!_by.TryGetValue(listener, out slots)) _by[listener] = slots = new List<Slot>();
+            if (!_byListener.TryGetValue(listener, out slots)) _byListener[listener] = slots = new List<Slot>();
             slots.RemoveAll(delegate (Slot x) { return now - x.Last > Hold; });
             foreach (var s in slots)
                 if (s.Speaker == speaker) { s.Dist = dist; s.Last = now; return true; }
@@ -368,12 +368,12 @@ namespace ValsaVan
 
         public void Forget(int conn)
         {
-            _by.Remove(conn);
-            foreach (var slots in _by.Values)
+            _byListener.Remove(conn);
+            foreach (var slots in _byListener.Values)
                 slots.RemoveAll(delegate (Slot x) { return x.Speaker == conn; });
         }
 
-        public void Clear() { _by.Clear(); }
+        public void Clear() { _byListener.Clear(); }
     }
 
     // Token bucket per connection for relayed voice bytes: refills at BytesPerSecond
@@ -382,18 +382,18 @@ namespace ValsaVan
     {
         public const float BytesPerSecond = 12288f;
         public const float Burst = 16384f;
-        private readonly Dictionary<int, float[]> _b = new Dictionary<int, float[]>();
+        private readonly Dictionary<int, float[]> _buckets = new Dictionary<int, float[]>();
         public bool Take(int conn, int bytes, float now)
         {
             float[] s;
-            if (!_b.TryGetValue(conn, out s)) _b[conn] = s = new float[] { Burst, now };
+            if (!_buckets.TryGetValue(conn, out s)) _buckets[conn] = s = new float[] { Burst, now };
             s[0] = Math.Min(Burst, s[0] + Math.Max(0f, now - s[1]) * BytesPerSecond);
             s[1] = now;
             if (s[0] < bytes) return false;
             s[0] -= bytes;
             return true;
         }
-        public void Forget(int conn) { _b.Remove(conn); }
+        public void Forget(int conn) { _buckets.Remove(conn); }
     }
 
     // Push-to-talk and toggle-mode state machine: channel keys, hangover and mode flips.

@@ -32,7 +32,7 @@ namespace ValsaVan
         {
             // Converts Mbps to bytes per second, with a floor of 0.1 Mbps. 10 Mbps gives 1,250,000
             // B/s.
-            double upload = Math.Max(0.1, (double)hostUploadMbps) * 1e6 / 8d;
+            double upload = Math.Max(0.1, hostUploadMbps) * 1e6 / 8d;
             // With no recipients the upload is not shared out. Example: 10 Mbps over 50 recipients
             // gives 25,000 B/s. A 16 KB/s cap lowers that to 16,384.
             double budget = Math.Min(recipients <= 0 ? double.MaxValue : upload / recipients, Math.Max(1, playerCapKBps) * 1024d);

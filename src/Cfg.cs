@@ -412,7 +412,7 @@ namespace ValsaVan
                     "Default player slots when hosting (Steam allows at most 250 members per lobby).\n"
                     + "Range: 2 to 250. Default: 8.\n"
                     + "GAMER TIP: More players need more host upload: see 2. Network / HostUploadMbps.",
-                new AcceptableValueRange<int>(2, 250)));
+                new AcceptableValueRange<int>(NetScale.MinPlayers, NetScale.SteamLobbyMax)));
             DefaultBotsPerTeam = f.Bind(
                 "3. Lobby",
                 "DefaultBotsPerTeam",
@@ -686,7 +686,7 @@ namespace ValsaVan
             AirDragCoefficient = f.Bind(
                 "5. Ballistics",
                 "AirDragCoefficient",
-                0.00012f,
+                BallisticsCore.BaseDrag,
                 new ConfigDescription(
                     "Offline: Quadratic air drag applied to fast projectiles (per metre).\n"
                     + "Range: 0.0 to 0.01. Default: 0.00012.\n"
@@ -1583,7 +1583,7 @@ namespace ValsaVan
             LanPort = f.Bind(
                 "13. LAN",
                 "LanPort",
-                48780,
+                LanCore.DefaultPort,
                 new ConfigDescription(
                     "UDP port LAN games use (hosting, joining and discovery). Every player on the LAN game needs the same port; allow Ravenfield through your firewall on private networks.\n"
                     + "Range: 1024 to 65535. Default: 48780.\n"

@@ -293,7 +293,7 @@ namespace ValsaVan
         {
             var v = new List<float>();
             foreach (float db in levelsDb) if (db > -90) v.Add(db);
-            if (v.Count < HostVoicesPerListener) return float.NaN;
+            if (v.Count < 10) return float.NaN;
             v.Sort();
             float p = v[(int)Math.Floor(0.2 * (v.Count - 1))];
             return (float)Math.Round(Math.Max(-70, Math.Min(-10, p - 6)));

@@ -156,14 +156,13 @@ namespace ValsaVan.Net
                 return;
             }
 
-            // From here on, rateIn is the compressed byte count GetVoice wrote into _cap, not a
-            // sample rate.
-            int rateIn = (int)written;
+            // From here on, captured is the compressed byte count GetVoice wrote into _cap.
+            int captured = (int)written;
             // Decoded at 16000 Hz only to measure loudness; playback decodes again at the mixer's
             // rate.
-            MicLevelDb = Decode(_cap, rateIn, 16000, out int nSelf) ? VoiceCore.RmsDb(_dec, nSelf) : -120f;
+            MicLevelDb = Decode(_cap, captured, 16000, out int nSelf) ? VoiceCore.RmsDb(_dec, nSelf) : -120f;
             if (calibrating) _calib.Add(MicLevelDb);
-            if (MicTest) PlayLocal(_cap, rateIn);
+            if (MicTest) PlayLocal(_cap, captured);
 
             // The mic is read continuously (above), but a frame is only transmitted while the
             // player may speak and is on a channel, or the open-mic gate is open.
@@ -175,9 +174,9 @@ namespace ValsaVan.Net
                 // On the first frame after the open-mic gate opens, the previous held-back frame
                 // is sent first, so the start of a word is not clipped.
                 if (openMic && !active && !_sentLast && _preLen > 0) Send(_pre, _preLen, _preCh);
-                Send(_cap, rateIn, _latch);
+                Send(_cap, captured, _latch);
             }
-            else { Buffer.BlockCopy(_cap, 0, _pre, 0, rateIn); _preLen = rateIn; _preCh = _latch; }
+            else { Buffer.BlockCopy(_cap, 0, _pre, 0, captured); _preLen = captured; _preCh = _latch; }
             _sentLast = send;
             // TRUE only while a frame actually goes out right now.
             Transmitting = send;
@@ -613,7 +612,7 @@ namespace ValsaVan.Net
             return _listener;
         }
 
-        private static float _statT; private static long _so, _si, _sr;
+        private static float _statT; private static long _lastOut, _lastIn, _lastRelayed;
         private static void Stats()
         {
             float now = Time.unscaledTime;
@@ -621,8 +620,8 @@ namespace ValsaVan.Net
             // dt is the real time elapsed, usually just over 1 s, so the rate is not inflated by a
             // late tick.
             float dt = now - _statT; _statT = now;
-            OutKBps = (BytesOut - _so) / 1024f / dt; InKBps = (BytesIn - _si) / 1024f / dt; RelayKBps = (BytesRelayed - _sr) / 1024f / dt;
-            _so = BytesOut; _si = BytesIn; _sr = BytesRelayed;
+            OutKBps = (BytesOut - _lastOut) / 1024f / dt; InKBps = (BytesIn - _lastIn) / 1024f / dt; RelayKBps = (BytesRelayed - _lastRelayed) / 1024f / dt;
+            _lastOut = BytesOut; _lastIn = BytesIn; _lastRelayed = BytesRelayed;
         }
 
         // ------------------------------------------------------------ status bar API
@@ -642,16 +641,16 @@ namespace ValsaVan.Net
         public static int ActiveSpeakers =>
             _speakers.Values.Count(x => Time.unscaledTime - x.LastHeard < 0.30f && x.Route != VoiceRoute.Self);
 
-        public static List<KeyValuePair<Speaker0, VoiceRoute>> Talking()
+        public static List<KeyValuePair<Talker, VoiceRoute>> Talking()
         {
             float now = Time.unscaledTime;
             return _speakers.Values
                 .Where(x => now - x.LastHeard < 0.30f && x.Route != VoiceRoute.Self)
                 .OrderBy(x => x.Route == VoiceRoute.Radio ? 0 : 1).ThenBy(x => x.Dist)
-                .Select(x => new KeyValuePair<Speaker0, VoiceRoute>(new Speaker0 { Name = x.Name, Team = x.Team }, x.Route))
+                .Select(x => new KeyValuePair<Talker, VoiceRoute>(new Talker { Name = x.Name, Team = x.Team }, x.Route))
                 .ToList();
         }
-        public struct Speaker0 { public string Name; public byte Team; }
+        public struct Talker { public string Name; public byte Team; }
 
         private sealed class Speaker
         {

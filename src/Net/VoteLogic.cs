@@ -246,7 +246,7 @@ namespace ValsaVan.Net
 
             // Counted before the stay options are added, so the random option only appears when
             // some map outside the list can still be drawn.
-            int smallVariety = cands.Count;                          // can the pool offer a map beyond those listed?
+            int listed = cands.Count;                                // can the pool offer a map beyond those listed?
             VoteMapInfo cur = default;
             bool hasCur = !string.IsNullOrEmpty(currentMap) && byName.TryGetValue(currentMap, out cur);
             if (hasCur)
@@ -260,7 +260,7 @@ namespace ValsaVan.Net
                 cands.Add(new VoteCandidate { Map = currentMap, Flags = CandFlags.KeepPlaying });
             }
             // Added last, so the random pick is always the final candidate.
-            if (r.RandomOption && pool.Count(m => m.Name != currentMap) > smallVariety) cands.Add(new VoteCandidate { Flags = CandFlags.RandomPick });
+            if (r.RandomOption && pool.Count(m => m.Name != currentMap) > listed) cands.Add(new VoteCandidate { Flags = CandFlags.RandomPick });
 
             return cands;
         }

@@ -209,7 +209,7 @@ public sealed class LanTransport : RvTransport {
       };
       if (!_client.Start()) throw new InvalidOperationException("no UDP socket could be opened");
       var w = new NetDataWriter();
-      w.Put(ConnectKey); w.Put(8); w.Put(NetSession.MySteam);
+      w.Put(ConnectKey); w.Put(ValsaVanPlugin.ProtocolVersion); w.Put(NetSession.MySteam);
       _clientPeer = _client.Connect(host, port, w);
     } catch (Exception e) {
       LastClientDisconnectReason = e.Message;
@@ -284,8 +284,8 @@ public sealed class LanTransport : RvTransport {
     var r = req.Data;
     if (r == null || !r.TryGetString(out var key) || key != ConnectKey
         || !r.TryGetInt(out var version) || !r.TryGetULong(out var steam)) { req.Reject(Text("Not a ValsaVan LAN client.")); return; }
-    if (version != 8) {
-      req.Reject(Text("Version mismatch: the host runs ValsaVan 1.7.1 (protocol " + 8 + ")."));
+    if (version != ValsaVanPlugin.ProtocolVersion) {
+      req.Reject(Text("Version mismatch: the host runs ValsaVan " + ValsaVanPlugin.Version + " (protocol " + ValsaVanPlugin.ProtocolVersion + ")."));
       return;
     }
     if (AccessGate != null && !AccessGate(steam)) { req.Reject(Text("You are banned from this host.")); return; }

@@ -21,6 +21,6 @@ public sealed class LobbyRow {
   public bool Joinable
     => (State == "lobby"
         || (State == "ingame" && Jip))
-       && Players < Max && Version == 8;
+       && Players < Max && Version == ValsaVanPlugin.ProtocolVersion;
 }
 }

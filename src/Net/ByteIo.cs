@@ -31,7 +31,7 @@ public sealed class PWriter
     /// <summary>
     /// Copies the float's raw bits so the reader gets back the exact same value, NaN included.
     /// </summary>
-    public unsafe void F32(float v) { int t = *(int*)&v; I32(t); }
+    public unsafe void F32(float v) { I32(*(int*)&v); }
     public void Half(float v) => U16(Mathf.FloatToHalf(v));
     public void Str(string s, int maxBytes = 1024)
     {

@@ -363,7 +363,6 @@ namespace ValsaVan.Net
                 out var map, out var mode, out bool keep);
             _stage = VoteStage.Decided;
             _clearAt = Time.unscaledTime + 8;
-            var net = S;
 
             // A keep result loads nothing and leaves any pending launch as it is.
             if (keep)

@@ -70,7 +70,7 @@ namespace ValsaVan.Security
             try
             {
                 if (Cfg.SpeedHackDetection.Value)
-                    _speed = SpeedHackDetector.StartDetection(() => Report(1), (float)Cfg.SpeedHackInterval.Value, (byte)Mathf.Clamp(Cfg.SpeedHackMaxFalsePositives.Value, 1, 255));
+                    _speed = SpeedHackDetector.StartDetection(() => Report(1), Cfg.SpeedHackInterval.Value, (byte)Mathf.Clamp(Cfg.SpeedHackMaxFalsePositives.Value, 1, 255));
                 if (Cfg.ObscuredValueDetection.Value)
                     _obscured = ObscuredCheatingDetector.StartDetection(() => Report(2));
             }

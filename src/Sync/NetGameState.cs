@@ -39,7 +39,7 @@ namespace ValsaVan.Sync
             // Points come from spawnPoints in list order; host and client must build the same
             // order, since points are matched by index only.
             _started = true; _won = false; _points.Clear();
-            if ((UnityEngine.Object)ActorManager.instance != (UnityEngine.Object)null && ActorManager.instance.spawnPoints != null)
+            if (ActorManager.instance != null && ActorManager.instance.spawnPoints != null)
                 foreach (var sp in ActorManager.instance.spawnPoints) { var cp = sp as CapturePoint; if (cp != null) _points.Add(cp); }
             BuildMirror();
             // Only the host streams; clients just apply what arrives.
@@ -49,7 +49,7 @@ namespace ValsaVan.Sync
         {
             var list = new List<FieldInfo>();
             var mode = GameModeBase.activeGameMode;
-            if ((UnityEngine.Object)mode != (UnityEngine.Object)null)
+            if (mode != null)
                 for (var t = mode.GetType(); t != null && t != typeof(GameModeBase) && t != typeof(MonoBehaviour); t = t.BaseType)
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
@@ -109,7 +109,7 @@ namespace ValsaVan.Sync
             w.U8((byte)Mathf.Min(_fields.Length, 255));
             for (int i = 0; i < _fields.Length && i < 255; i++)
             {
-                var f = _fields[i]; object v = (UnityEngine.Object)m != (UnityEngine.Object)null ? f.GetValue(m) : null;
+                var f = _fields[i]; object v = m != null ? f.GetValue(m) : null;
                 if (f.FieldType == typeof(int)) w.I32(v is int ? (int)v : 0);
                 else if (f.FieldType == typeof(float)) w.F32(v is float ? (float)v : 0f);
                 else if (f.FieldType == typeof(bool)) { bool b = v is bool && (bool)v; w.Bool(b); }
@@ -143,8 +143,8 @@ namespace ValsaVan.Sync
             var c = _w.Reset();
             // Elapsed seconds, not start stamps: the client rebuilds start = its own Time.time -
             // elapsed. For example, host elapsed 90 with client Time.time 12 gives a start of -78.
-            c.F32((UnityEngine.Object)mode != (UnityEngine.Object)null ? mode.ElapsedTime() : 0f);
-            c.F32((UnityEngine.Object)GameManager.instance != (UnityEngine.Object)null ? GameManager.instance.ElapsedGameTime() : 0f);
+            c.F32(mode != null ? mode.ElapsedTime() : 0f);
+            c.F32(GameManager.instance != null ? GameManager.instance.ElapsedGameTime() : 0f);
             NetSession.I.SendTo(conn, Pk.Clock, c, true);
         }
 
@@ -153,8 +153,8 @@ namespace ValsaVan.Sync
         {
             float modeElapsed = r.F32(), gameElapsed = r.F32();
             var mode = GameModeBase.activeGameMode;
-            if ((UnityEngine.Object)mode != (UnityEngine.Object)null) ModeStartRef(mode) = Time.time - modeElapsed;
-            if ((UnityEngine.Object)GameManager.instance != (UnityEngine.Object)null) GameStartRef(GameManager.instance) = Time.time - gameElapsed;
+            if (mode != null) ModeStartRef(mode) = Time.time - modeElapsed;
+            if (GameManager.instance != null) GameStartRef(GameManager.instance) = Time.time - gameElapsed;
         }
 
         // client: apply the host's capture points and mode fields
@@ -166,7 +166,7 @@ namespace ValsaVan.Sync
                 int owner = r.U8() - 1, pending = r.U8() - 1; float ctrl = r.Unit(); bool contested = r.Bool(); int dom = r.U8() - 1;
                 // Entries past the local point count are still read so the stream stays aligned.
                 if (i >= _points.Count) continue;
-                var cp = _points[i]; if ((UnityEngine.Object)cp == (UnityEngine.Object)null) continue;
+                var cp = _points[i]; if (cp == null) continue;
                 // Only a real ownership change calls SetOwner, and the guard marks it as
                 // network-applied.
                 if (cp.owner != owner) using (NetGuard.Enter()) cp.SetOwner(owner); // ownership flip under guard
@@ -176,7 +176,7 @@ namespace ValsaVan.Sync
             int n = r.U8();
             var m = GameModeBase.activeGameMode;
             // fields differ: keep reading the stream, never bind stale fields
-            bool apply = signature == _signature && n == _fields.Length && (UnityEngine.Object)m != (UnityEngine.Object)null;
+            bool apply = signature == _signature && n == _fields.Length && m != null;
             for (int i = 0; i < n; i++)
             {
                 var f = i < _fields.Length ? _fields[i] : null;
@@ -197,7 +197,7 @@ namespace ValsaVan.Sync
         {
             // Calls made while NetGuard is active come from network-applied state and are not
             // re-announced.
-            var ns = NetSession.I; if (!_started || (UnityEngine.Object)ns == (UnityEngine.Object)null || !ns.IsHost || NetGuard.Active) return;
+            var ns = NetSession.I; if (!_started || ns == null || !ns.IsHost || NetGuard.Active) return;
             // _won makes the announcement happen once per match; OnGameStarted resets it.
             if (_won) return; _won = true;
             var w = _w.Reset(); w.I32(team); ns.SendToAll(Pk.Win, w, true);
@@ -207,7 +207,7 @@ namespace ValsaVan.Sync
         public static void ClientReceiveWin(ref PReader r)
         {
             int team = r.I32();
-            { var mode = GameModeBase.activeGameMode; if ((UnityEngine.Object)mode != (UnityEngine.Object)null) using (NetGuard.Enter()) mode.Win(team); }
+            { var mode = GameModeBase.activeGameMode; if (mode != null) using (NetGuard.Enter()) mode.Win(team); }
             InGameUi.OnMatchWon(team);
         }
     }

@@ -174,7 +174,7 @@ namespace ValsaVan.Security
         {
             if (!Cfg.EnableAntiCheat.Value || !Cfg.ServerMovementValidation.Value) { n.HasLast = false; return; }
             var now = Time.time;
-            bool skip = (s.Flags & 224) != 0 || (s.Flags & 8) == 0;   // airborne/driving: bouncy by design
+            bool skip = (s.Flags & (NetActors.F_DEAD | NetActors.F_SEATED | NetActors.F_PARA)) != 0 || (s.Flags & NetActors.F_GROUND) == 0;   // airborne/driving: bouncy by design
             if (n.HasLast && !skip)
             {
                 var dt = now - n.LastPosT;

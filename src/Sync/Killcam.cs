@@ -1477,13 +1477,13 @@ namespace ValsaVan.Sync
 
                 // Flag bit 1 is read as meaning the killer's recorded pose can be used for the
                 // head.
-                Vector3 head = _gKillerHead != null && _gKiller.HasPose && (_gKiller.Flags & 1) != 0 ? _gKillerHead.position
+                Vector3 head = _gKillerHead != null && _gKiller.HasPose && (_gKiller.Flags & KillcamActorRecorder.FVisible) != 0 ? _gKillerHead.position
                     : _gKillerVehicle != null ? _gKillerVehicle.PositionNow + Vector3.up * 2.2f
                     : _gKiller.HipsNow + Vector3.up * 0.6f;
                 Vector3 target = _gVictim != null && _gVictim.HasPose ? _gVictim.HipsNow : head + aim * 10f;
 
                 // Flag bit 32 can change the chosen view, and a view change resets the smoothing.
-                KillcamView view = KillcamCore.EffectiveView(_view, (_gKiller.Flags & 32) != 0);
+                KillcamView view = KillcamCore.EffectiveView(_view, (_gKiller.Flags & KillcamActorRecorder.FEnclosed) != 0);
                 bool firstPerson = KillcamCore.FirstPerson(view);
                 if (view != _viewNow)
                 {

@@ -325,7 +325,7 @@ namespace ValsaVan.Sync
                 for (int i = 0; i < s.Players.Count; i++)
                     if (s.Players[i].Conn != -1 && s.Players[i].Loaded) nRecipients++;
 
-                long sentRootThisTick = 0;
+                long budgetThisTick = 0;
 
                 for (int pi = 0; pi < s.Players.Count; pi++)
                 {
@@ -343,7 +343,7 @@ namespace ValsaVan.Sync
                     else { backlog = 0; backlogFrames = 0; }
 
                     int bytesPerSec = NetScale.RecipientBudgetBps(nRecipients, Cfg.HostUploadMbps.Value, Cfg.PlayerSnapshotKBps.Value, backlog, backlogFrames);
-                    sentRootThisTick += bytesPerSec;
+                    budgetThisTick += bytesPerSec;
                     float allowance = (float)bytesPerSec / hz;
                     recipient.SnapTokens = Mathf.Min(recipient.SnapTokens + allowance, allowance * 2f);
 
@@ -394,7 +394,7 @@ namespace ValsaVan.Sync
                 if (now2 - _statSince >= 1f)
                 {
                     StatSentBps = (int)(_statBytes / (now2 - _statSince));
-                    StatBudgetBps = nRecipients > 0 ? (int)(sentRootThisTick / nRecipients) : 0;
+                    StatBudgetBps = nRecipients > 0 ? (int)(budgetThisTick / nRecipients) : 0;
                     StatRecipients = nRecipients;
                     _statBytes = 0; _statSince = Time.unscaledTime;
                 }

@@ -86,9 +86,9 @@ namespace ValsaVan.Sync
 					// out of the frame entirely. The reader relies on RagSkip to skip the same
 					// indices.
 					if (rag && RagMap[i] == null) continue;
-					Transform hr = rag ? RagMap[i] : Bones[i];
-					state.WriteHalf(hr != null ? hr.position - chainBase : Vector3.zero);
-					state.WriteHalf(hr != null ? hr.rotation : Quaternion.identity);
+					Transform bone = rag ? RagMap[i] : Bones[i];
+					state.WriteHalf(bone != null ? bone.position - chainBase : Vector3.zero);
+					state.WriteHalf(bone != null ? bone.rotation : Quaternion.identity);
 				}
 				state.WriteHalf(Eye != null ? Eye.position - chainBase : Vector3.zero);
 			}

@@ -916,7 +916,7 @@ namespace ValsaVan.UI
             for (int i = 0; i < tabs.Length; i++)
             {
                 Image im = tabs[i].targetGraphic as Image;
-                if (im != null) im.color = i == (int)t ? new Color(0.35f, 0.28f, 0.05f, 0.95f) : UiKit.BtnC;
+                if (im != null) im.color = i == (int)t ? UiKit.SelC : UiKit.BtnC;
             }
             if (t == HostTab.ModeOptions) { _optBuiltFor = null; RebuildModeOptions(); }
             if (t == HostTab.Cycle) { RefreshSaved(); RebuildAvailable(); RebuildCycle(); }
@@ -1474,7 +1474,7 @@ namespace ValsaVan.UI
             for (int i = 0; i < _filterBtns.Length; i++)
             {
                 Image im = _filterBtns[i].targetGraphic as Image;
-                if (im != null) im.color = i == _mapFilter ? new Color(0.35f, 0.28f, 0.05f, 0.95f) : UiKit.BtnC;
+                if (im != null) im.color = i == _mapFilter ? UiKit.SelC : UiKit.BtnC;
             }
             _availList.Clear();
             string q = _mapSearch != null ? _mapSearch.text.Trim().ToLowerInvariant() : "";

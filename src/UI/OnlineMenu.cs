@@ -493,7 +493,7 @@ namespace ValsaVan.UI
         {
             // Rows whose Version differs from 8 are marked. JoinSelected refuses them with the
             // same test, and the two must stay in step.
-            if (row.Version != 8) return "<color=#FF6152>VERSION</color>";
+            if (row.Version != ValsaVanPlugin.ProtocolVersion) return "<color=#FF6152>VERSION</color>";
             // FULL is tested before lobby state, so a full game in the lobby reads FULL.
             if (row.Players >= row.Max) return "<color=#FFB84D>FULL</color>";
             if (row.State == "lobby") return "<color=#73FF73>IN LOBBY</color>";
@@ -572,7 +572,7 @@ namespace ValsaVan.UI
             // was clicked.
             LobbyRow row = AllRows().FirstOrDefault(x => x.Id == _selected);
             if (row == null) { ShowMessage("Select a lobby first."); return; }
-            if (row.Version != 8) { ShowMessage("That lobby runs a different ValsaVan version."); return; }
+            if (row.Version != ValsaVanPlugin.ProtocolVersion) { ShowMessage("That lobby runs a different ValsaVan version."); return; }
             // A running match is joinable only when its host allows join in progress.
             if (row.State != "lobby" && !row.Jip) { ShowMessage("That match is in progress and the host does not allow joining in progress.\nIt becomes joinable when the host returns to the lobby."); return; }
             if (row.Players >= row.Max) { ShowMessage("That lobby is full."); return; }

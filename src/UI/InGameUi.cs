@@ -1018,7 +1018,7 @@ namespace ValsaVan.UI
                 : rv.GetPingMs(0, false);
 
             var sb = new System.Text.StringBuilder();
-            sb.Append("<b>ValsaVan ").Append("1.7.1").Append("</b>  ").Append(ns.IsHost ? "HOST" : "CLIENT").Append('\n');
+            sb.Append("<b>ValsaVan ").Append(ValsaVanPlugin.Version).Append("</b>  ").Append(ns.IsHost ? "HOST" : "CLIENT").Append('\n');
             sb.Append("FPS ").Append(_fps.ToString("0")).Append("   ").Append(ns.IsHost ? "avg client ping " : "ping ").Append(pingMs).Append(" ms\n");
             sb.Append("Out ").Append(outKb.ToString("0.0")).Append(" KB/s (").Append(outPk).Append(" pkt/s)\n");
             sb.Append("In  ").Append(inKb.ToString("0.0")).Append(" KB/s (").Append(inPk).Append(" pkt/s)\n");

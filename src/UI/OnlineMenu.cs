@@ -255,7 +255,7 @@ namespace ValsaVan.UI
             RectTransform frame = UiKit.Rect(root, "Frame", 0.05f, 0.08f, 0.95f, 0.86f);
             UiKit.Bg(frame, UiKit.PanelC, false);
             UiKit.Label(root, "ONLINE", 46, TextAnchor.LowerLeft, Color.white, FontStyle.Bold, 0.05f, 0.865f, 0.6f, 0.95f);
-            UiKit.Label(root, "ValsaVan 1.7.1  -  by JalvaRix (MelvaTec)", 16, TextAnchor.LowerRight, UiKit.Dim, FontStyle.Normal, 0.5f, 0.865f, 0.95f, 0.9f);
+            UiKit.Label(root, "ValsaVan " + ValsaVanPlugin.Version + "  -  by " + ValsaVanPlugin.Author, 16, TextAnchor.LowerRight, UiKit.Dim, FontStyle.Normal, 0.5f, 0.865f, 0.95f, 0.9f);
 
             _tabBrowse = UiKit.Btn(frame, "SERVER BROWSER", () => { ShowView(View.Browser); RefreshBrowser(); }, 0.01f, 0.915f, 0.20f, 0.985f, 20);
             _tabHost = UiKit.Btn(frame, "HOST GAME", () => ShowView(View.Host), 0.205f, 0.915f, 0.36f, 0.985f, 20);

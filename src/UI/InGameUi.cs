@@ -372,16 +372,16 @@ namespace ValsaVan.UI
                 SetField(_ucb, "chatBoxCanvasGroup", cg);
                 SetField(_ucb, "useExtraImage", true);
                 SetField(_ucb, "extraImage", _ucbSend);
-                SetField(_ucb, "horizontalSpacing", 3f);
+                SetField(_ucb, "horizontalSpacing", ChatRules.HorizontalSpacing);
                 // The 34-point offset leaves room above the content.
-                SetField(_ucb, "contentPosition", new Vector2(0f, 34f));      // extra room above the content
+                SetField(_ucb, "contentPosition", new Vector2(0f, ChatRules.ContentPositionY));      // extra room above the content
                 SetField(_ucb, "inputFieldSize", ChatRules.InputFieldSize); // one-line draft box
                 SetField(_ucb, "inputFieldPosition", ChatRules.InputFieldPosition);
                 SetField(_ucb, "inputFieldTextAreaSize", ChatRules.InputTextAreaSize);
-                SetField(_ucb, "inputFieldTextHorizontalPosition", -50f);
-                SetField(_ucb, "extraImageWidth", 6.5f);
-                SetField(_ucb, "extraImageHeight", 100f);
-                SetField(_ucb, "extraImageHorizontalPosition", 49.5f);
+                SetField(_ucb, "inputFieldTextHorizontalPosition", ChatRules.InputTextHorizontal);
+                SetField(_ucb, "extraImageWidth", ChatRules.SendButtonWidth);
+                SetField(_ucb, "extraImageHeight", ChatRules.SendButtonHeight);
+                SetField(_ucb, "extraImageHorizontalPosition", ChatRules.SendButtonHorizontal);
                 // The visible line count is kept between 2 and 20, the same range the fallback log
                 // uses.
                 SetField(_ucb, "visibleLineCount", Mathf.Clamp(Cfg.ChatVisibleLines.Value, 2, 20));

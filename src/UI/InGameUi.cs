@@ -1062,7 +1062,7 @@ namespace ValsaVan.UI
             sb.Append("<size=24><color=#FF5240>").Append(Killcam.Final ? "FINAL KILLCAM" : "KILLCAM").Append("</color></size>");
             if (Killcam.SlowMotion) sb.Append("  <color=#9FB8FF>SLOW MOTION</color>");
             sb.Append("\n<size=17><color=")                                 // killer in its team colour, then the victim
-              .Append(UiKit.TeamHex((byte)Mathf.Clamp(Killcam.HudKillerTeam, 0, 1))).Append(">").Append(Killcam.HudKiller).Append("</color>")
+              .Append(UiKit.TeamHex(Mathf.Clamp(Killcam.HudKillerTeam, 0, 1))).Append(">").Append(Killcam.HudKiller).Append("</color>")
               .Append(" <color=#DDDDDD>killed ").Append(Killcam.HudVictim).Append("</color></size>\n");
             if (Killcam.HudWeapon.Length > 0)
                 sb.Append("WEAPON  <color=#FFFFFF>").Append(Killcam.HudWeapon).Append("</color>\n");

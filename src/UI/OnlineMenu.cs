@@ -527,7 +527,7 @@ namespace ValsaVan.UI
                 // The selected row is highlighted by comparing Ids. That is why a click rebuilds
                 // the whole list.
                 Image bg = UiKit.Bg(r, row.Id == _selected ? UiKit.SelC : UiKit.RowC, true);
-                Button rowButton = ((Component)r).gameObject.AddComponent<Button>();
+                Button rowButton = r.gameObject.AddComponent<Button>();
                 rowButton.targetGraphic = bg;
                 rowButton.onClick.AddListener(() => OnRowClicked(captured));
 

@@ -222,9 +222,9 @@ namespace ValsaVan.UI
             if (_ucbAreaMask == null) return;
             // The text line height is taken as 1.2 times the input point size. If there is no size
             // yet, 20 points is used. For example, an 18-point input gives 21.6.
-            float text = _ucbInput != null && _ucbInput.pointSize > 0f ? _ucbInput.pointSize * 1.2f : 20f;
+            float lineHeight = _ucbInput != null && _ucbInput.pointSize > 0f ? _ucbInput.pointSize * 1.2f : 20f;
             Vector4 before = _ucbAreaMask.padding;
-            Vector4 safe = ChatRules.SafeMaskPadding(before, text);
+            Vector4 safe = ChatRules.SafeMaskPadding(before, lineHeight);
             // The padding is written only when it changes, so the log line appears just on real
             // corrections.
             if (safe != before)
@@ -493,10 +493,10 @@ namespace ValsaVan.UI
                 }
                 if (_fbLog == null) return;                               // fallback chat
                 string msg = FbEscape(text);
-                string line2 = sender == null
+                string fbLine = sender == null
                     ? "<color=#FFCC40>* " + msg + "</color>"
                     : "<color=" + UiKit.TeamHex(team) + ">" + (teamOnly ? "[TEAM] " : "") + FbEscape(sender) + ":</color> " + msg;
-                _fbLines.Add(line2);
+                _fbLines.Add(fbLine);
                 while (_fbLines.Count > Mathf.Clamp(Cfg.ChatVisibleLines.Value, 2, 20)) _fbLines.RemoveAt(0);
                 _fbLog.text = string.Join("\n", _fbLines.ToArray());
                 _fbLastMsg = Time.unscaledTime;
@@ -1179,26 +1179,26 @@ namespace ValsaVan.UI
             // 25+ players → up to six columns; beyond that the text shrinks to stay on screen
             _playerListText.text = header;
             const int baseSize = 15;
-            float linesPerCol = _plCols[0].rectTransform.rect.height;
+            float columnHeight = _plCols[0].rectTransform.rect.height;
             // Rows per column come from the column height divided by a line pitch of 1.15 times
             // the font size. For example, a 540-point column at size 15 gives floor(540 / 17.25) =
             // 31 rows. Before the first layout pass the height can still read as zero, so 46 rows
             // is used instead.
-            int rows = linesPerCol > 1f ? Mathf.Max(1, Mathf.FloorToInt(linesPerCol / (baseSize * 1.15f))) : 46;
+            int rows = columnHeight > 1f ? Mathf.Max(1, Mathf.FloorToInt(columnHeight / (baseSize * 1.15f))) : 46;
             int size = baseSize;
             // The list shrinks only when the lines overflow every column at the base size. With 31
             // rows and 6 columns, up to 186 lines fit before the font gets smaller.
-            if (_plLines.Count > rows * _plCols.Count && linesPerCol > 1f)
+            if (_plLines.Count > rows * _plCols.Count && columnHeight > 1f)
             {
                 // shrink so everything fits the 6 columns instead of one column going off screen
                 int perCol = Mathf.CeilToInt(_plLines.Count / (float)_plCols.Count);
                 // The font size is picked so that one even share fits the height, and it never
                 // goes below 10 or above 15. For example, floor(540 / (37 × 1.15)) = 12. At the
                 // clamp floor of 10 the text can still run past the column.
-                size = Mathf.Clamp(Mathf.FloorToInt(linesPerCol / (perCol * 1.15f)), 10, baseSize);
+                size = Mathf.Clamp(Mathf.FloorToInt(columnHeight / (perCol * 1.15f)), 10, baseSize);
                 // Rows are recomputed for the smaller font, so the column count below uses the
                 // same pitch.
-                rows = Mathf.Max(1, Mathf.FloorToInt(linesPerCol / (size * 1.15f)));
+                rows = Mathf.Max(1, Mathf.FloorToInt(columnHeight / (size * 1.15f)));
             }
             // Only as many columns are used as the lines need, between 1 and the six built. For
             // example, 40 lines at 31 rows need 2 columns.

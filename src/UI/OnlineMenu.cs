@@ -509,10 +509,10 @@ namespace ValsaVan.UI
             _list.Clear();
             string q = _search != null ? _search.text.Trim().ToLowerInvariant() : "";
             int shown = 0;
-            List<LobbyRow> all2 = AllRows().ToList();   // evaluate once: the LAN list can change between the filter and the foreach
+            List<LobbyRow> all = AllRows().ToList();   // evaluate once: the LAN list can change between the filter and the foreach
             // Sort order: joinable games first, then LAN before Steam, then more players first.
             // The filters run after sorting, so the counts below cover hidden rows too.
-            foreach (LobbyRow row in all2.OrderByDescending(x => x.Joinable).ThenBy(x => x.Lan ? 0 : 1).ThenByDescending(x => x.Players))
+            foreach (LobbyRow row in all.OrderByDescending(x => x.Joinable).ThenBy(x => x.Lan ? 0 : 1).ThenByDescending(x => x.Players))
             {
                 if (!_showInProgress && row.State != "lobby") continue;
                 if (!_showFull && row.Players >= row.Max) continue;
@@ -548,12 +548,12 @@ namespace ValsaVan.UI
                 }
             }
 
-            int lan = all2.Count(x => x.Lan);
-            // "shown" counts rows that passed the filters. all2 counts everything found, split
+            int lan = all.Count(x => x.Lan);
+            // "shown" counts rows that passed the filters. all counts everything found, split
             // into Steam and LAN.
-            SetStatus(all2.Count == 0
+            SetStatus(all.Count == 0
                 ? "No ValsaVan games found - on Steam or your network. Host one with HOST GAME, or DIRECT CONNECT to an address."
-                : shown + " of " + all2.Count + " games shown (" + (all2.Count - lan) + " Steam, " + lan + " LAN).");
+                : shown + " of " + all.Count + " games shown (" + (all.Count - lan) + " Steam, " + lan + " LAN).");
         }
 
         static void OnRowClicked(LobbyRow row)

@@ -328,7 +328,7 @@ namespace ValsaVan.Net
                 float d = route == VoiceRoute.Proximity ? (b.Pos - a.Pos).magnitude : 0f;
                 // Each listener admits at most 10 talkers; the distance passed in lets Admit rank
                 // nearby talkers, and is 0 on non-proximity routes.
-                if (!_slots.Admit(to.Conn, from.Conn, d, now, 10)) continue;
+                if (!_slots.Admit(to.Conn, from.Conn, d, now, VoiceCore.HostVoicesPerListener)) continue;
                 // Conn -1 is the host itself, so its audio is played locally instead of being
                 // sent.
                 if (to.Conn == -1) { Play(from.Conn, route, data); continue; }
@@ -561,7 +561,7 @@ namespace ValsaVan.Net
                     {
                         // The linecast layer mask is taken as given. A talker without a cast this
                         // frame keeps its last OccTarget.
-                        if (casts < 4) { casts++; p.OccTarget = Physics.Linecast(listener.position, there, 8388609) ? 1f : 0f; }
+                        if (casts < 4) { casts++; p.OccTarget = Physics.Linecast(listener.position, there, VoiceCore.OcclusionMask) ? 1f : 0f; }
                     }
                     else p.OccTarget = 0f;
                     // Occlusion moves toward its target at 4 units per second, so it takes 0.25 s
